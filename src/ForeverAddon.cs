@@ -254,7 +254,7 @@ namespace DalvoVel {
             // The prefix test includes the trailing separator, so an entry that resolves to the
             // staging folder itself, to a sibling such as "staging2", or that climbs out with ".."
             // is rejected before anything is written outside staging.
-            if (!dst.StartsWith(staging + "\\", StringComparison.OrdinalIgnoreCase)) throw new Exception(L.S("安装包路径异常: ", "Unsafe path in package: ") + e.FullName);
+            if (!dst.StartsWith(staging + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception(L.S("安装包路径异常: ", "Unsafe path in package: ") + e.FullName);
             if (rel.EndsWith("\\")) Directory.CreateDirectory(dst);
             else { Directory.CreateDirectory(Path.GetDirectoryName(dst)); e.ExtractToFile(dst, true); }
           }

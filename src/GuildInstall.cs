@@ -250,7 +250,7 @@ namespace DalvoVel
                         string dst = Path.GetFullPath(Path.Combine(staging, rel));
                         // Each extracted path must resolve inside staging; a "../" entry throws
                         // before anything is written.
-                        if (!dst.StartsWith(staging + "\\", StringComparison.OrdinalIgnoreCase))
+                        if (!dst.StartsWith(staging + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                             throw new Exception(L.S("安装包路径异常: ", "Unsafe path in package: ") + e.FullName);
                         if (rel.EndsWith("\\")) Directory.CreateDirectory(dst);
                         else

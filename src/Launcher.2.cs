@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace DalvoVel
 {
-    internal class Launcher : Form
+    internal partial class Launcher : Form
     {
         private void DrawWow(Graphics g)
         {
@@ -217,7 +217,7 @@ namespace DalvoVel
             Color guildLC = guildVer != "" ? (_app.Cfg.InstallGuild ? COk : CFaint) : (!hasGuildPkg ? CFaint : (_app.Cfg.InstallGuild ? CGold : CFaint));
             AddonRow(g, "pk_guild", new RectangleF(gearCard.X, edY + rowOff, gearCard.Width, rh), Program.Ico("gins") ?? Program.Ico("guild"), "GuildInsight",
                      L.S("公会组队 · 车队 · 神话出货 · 小程序同步", "Guild LFG · teams · Myth loot · mini program"),
-                     guildLabel, guildLC, _app.Cfg.InstallGuild, hasGuildPkg || guildVer != "", "pk_guild_help", L.S("怎么用 ›", "How ›"), reserveHelp: true);
+                     guildLabel, guildLC, _app.Cfg.InstallGuild, hasGuildPkg || guildVer != "", "pk_guild_help", L.S("怎么用 ›", "How ›"));
             using (var lineP = new Pen(CLine)) g.DrawLine(lineP, gearCard.X + 22, gearCard.Bottom - 52, gearCard.Right - 22, gearCard.Bottom - 52);
             string rootLbl = L.S("游戏目录", "Game folder"), searchOn = L.S("自动搜索", "Auto search"), changeLbl = L.S("更改", "Change");
             float hl = Wd(g, rootLbl, F(12, false)) + 12;

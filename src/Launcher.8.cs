@@ -21,7 +21,7 @@ namespace DalvoVel {
                 // Any exception leaves st at 0, so the callback falls through to the "couldn't
                 // create a code" message.
                 try { st = RouteApi.Call("POST", "/api/wow/mdt/unlock",
-                    new Dictionary<string, object>{{"channel", "kofi"}}, _app.Cfg, out d, out err, out _); }
+                    new Dictionary<string, object>{{"channel", "kofi"}}, _app.Cfg, out d, out err, out string cookie); }
                 catch { }
                 try {
                     BeginInvoke((Action)(() => {

@@ -254,7 +254,7 @@ namespace DalvoVel {
             string dest = Path.GetFullPath(Path.Combine(staging, rel));
             // The trailing backslash stops a sibling folder such as ".gi_tt_staging_X2" from
             // passing the prefix check for ".gi_tt_staging_X".
-            if (!dest.StartsWith(staging + "\\", StringComparison.OrdinalIgnoreCase)) throw new Exception(L.S("安装包路径异常: ", "Unsafe path in package: ") + e.FullName);
+            if (!dest.StartsWith(staging + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception(L.S("安装包路径异常: ", "Unsafe path in package: ") + e.FullName);
             if (rel.EndsWith("\\")) Directory.CreateDirectory(dest);
             else { Directory.CreateDirectory(Path.GetDirectoryName(dest)); e.ExtractToFile(dest, true); }
           }

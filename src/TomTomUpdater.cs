@@ -166,7 +166,7 @@ namespace DalvoVel {
                         if (!top.Contains(t0)) top.Add(t0);
                         string dst = Path.GetFullPath(Path.Combine(staging, rel));
                         // Blocks entries whose resolved path leaves staging, e.g. "..\" segments.
-                        if (!dst.StartsWith(staging + "\\", StringComparison.OrdinalIgnoreCase)) throw new Exception(L.S("安装包路径异常", "Unsafe package path"));
+                        if (!dst.StartsWith(staging + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception(L.S("安装包路径异常", "Unsafe package path"));
                         if (rel.EndsWith("\\")) Directory.CreateDirectory(dst);
                         else { Directory.CreateDirectory(Path.GetDirectoryName(dst)); e.ExtractToFile(dst, true); }
                     }

@@ -188,7 +188,7 @@ namespace DalvoVel
                         {
                             string rel2 = e.FullName.Replace('/', '\\');
                             string dst = Path.GetFullPath(Path.Combine(stage, rel2));
-                            if (!dst.StartsWith(stage + "\\", StringComparison.OrdinalIgnoreCase))
+                            if (!dst.StartsWith(stage + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                                 throw new Exception(L.S("安装包路径异常: ", "Unsafe path in package: ") + e.FullName);
                             if (rel2.EndsWith("\\")) Directory.CreateDirectory(dst);
                             else
@@ -358,7 +358,7 @@ namespace DalvoVel
         private static string SafeJoin(string root, string rp)
         {
             string full = Path.GetFullPath(Path.Combine(root, rp.Replace('/', '\\')));
-            if (!full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new Exception("路径异常: " + rp);
             return full;
         }
