@@ -77,7 +77,8 @@ namespace DalvoVel.Stubs
 
         bool Route(HttpListenerContext c, string method, string path, string body)
         {
-            var req = body.StartsWith("{") ? _json.Deserialize<Dictionary<string, object>>(body) : new Dictionary<string, object>();
+            var req = new Dictionary<string, object>();
+            try { if (body.StartsWith("{")) req = _json.Deserialize<Dictionary<string, object>>(body); } catch { }   // Mono 的解析器不收空字符串键
             string sess = c.Request.Headers["X-GI-Session"] ?? "";
             bool signed; lock (_lock) signed = Sessions.Contains(sess);
             if (path.StartsWith("/wow/dl/3p/"))
@@ -114,10 +115,10 @@ namespace DalvoVel.Stubs
             }
             switch (path)
             {
-                case "/api/wow/updater/telemetry": Store("telemetry", req); Json(c, 200, new Dictionary<string, object>()); return true;
+                case "/api/wow/updater/telemetry": Store("telemetry", req, body); Json(c, 200, new Dictionary<string, object>()); return true;
                 case "/api/wow/retail/rolled": case "/api/wow/titan/gprice": case "/api/wow/titan/obs": case "/api/wow/forever/obs":
                     {
-                        int n = Store(path.Substring(9).Replace('/', '_'), req);
+                        int n = Store(path.Substring(9).Replace('/', '_'), req, body);
                         Json(c, 200, new Dictionary<string, object> { { "n", n } }); return true;
                     }
                 case "/api/wow/me/qr-login": case "/api/wow/me/device-login":
@@ -160,13 +161,15 @@ namespace DalvoVel.Stubs
                 { r["status"] = "queued"; r["queuePos"] = 1; r["start"] = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-ddTHH:mm:ssZ"); r["end"] = DateTime.UtcNow.AddDays(8).ToString("yyyy-MM-ddTHH:mm:ssZ"); }
                 Json(c, 200, r); return true;
             }
-            if (path.StartsWith("/api/wow/guild/") && !path.StartsWith("/api/wow/guild/feature/")) return GuildRoute(c, path, req, sess, signed);
+            if (path.StartsWith("/api/wow/guild/") && !path.StartsWith("/api/wow/guild/feature/")) return GuildRoute(c, path, req, body, sess, signed);
+            if (path == "/api/wow/cheese")   // 逃课列表：游戏日（北京时间早 7 点换日）按今天算
+            { Send(c, 200, File.ReadAllText(Path.Combine(Site, "api", "wow", "cheese.json")).Replace("\"gameDay\": \"today\"", "\"gameDay\": \"" + DateTime.UtcNow.AddHours(1).ToString("yyyy-MM-dd") + "\"")); return true; }
             if (path.StartsWith("/api/")) return JsonDoc(c, path);
             return StaticFile(c, Path.Combine(Site, path.TrimStart('/')));
         }
 
         // 公会：状态从 site/api/wow/guild/state.json 起步，报名和上行会改它
-        bool GuildRoute(HttpListenerContext c, string path, Dictionary<string, object> req, string sess, bool signed)
+        bool GuildRoute(HttpListenerContext c, string path, Dictionary<string, object> req, string body, string sess, bool signed)
         {
             if (!signed) { Json(c, 401, new Dictionary<string, object>()); return true; }
             lock (_lock)
@@ -190,7 +193,7 @@ namespace DalvoVel.Stubs
                             return true;
                         }
                     case "/api/wow/guild/loot": Json(c, 200, new Dictionary<string, object> { { "members", g["loot"] } }); return true;
-                    case "/api/wow/guild/presence": Store("guild_presence", req); Json(c, 200, new Dictionary<string, object>()); return true;
+                    case "/api/wow/guild/presence": Store("guild_presence", req, body); Json(c, 200, new Dictionary<string, object>()); return true;
                     case "/api/wow/guild/respond":
                         {
                             var list = Arr((Dictionary<string, object>)g["sync"], Convert.ToString(Get(req, "kind")) == "event" ? "events" : "reqs").Cast<Dictionary<string, object>>();
@@ -201,7 +204,7 @@ namespace DalvoVel.Stubs
                         }
                     case "/api/wow/guild/up":
                         {
-                            int n = Store("guild_up", req);
+                            int n = Store("guild_up", req, body);
                             var data = Get(req, "data") as Dictionary<string, object>;
                             var rmap = Get((Dictionary<string, object>)g["sync"], "rmap") as Dictionary<string, object>;
                             if (data != null && data.ContainsKey("rosterSnaps") && rmap != null) rmap["rosterAt"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -223,11 +226,11 @@ namespace DalvoVel.Stubs
         }
 
         // 上传按种类追加存到数据目录，回答存下的记录数（data 里的条目数，没有 data 就算 1 条）
-        int Store(string kind, Dictionary<string, object> req)
+        int Store(string kind, Dictionary<string, object> req, string raw)
         {
             var data = Get(req, "data") as Dictionary<string, object>;
             int n = data != null ? data.Count : 1;
-            lock (_lock) File.AppendAllText(Path.Combine(Data, kind + ".jsonl"), _json.Serialize(req) + "\n");
+            lock (_lock) File.AppendAllText(Path.Combine(Data, kind + ".jsonl"), raw.Replace("\n", " ") + "\n");
             return n;
         }
 
