@@ -48,6 +48,22 @@ namespace DalvoVel.Stubs
         /// <summary>只有测试自己调：把订单标成已付。HTTP 上没有这条路。</summary>
         public void MarkPaid(string order) { lock (_lock) Orders[order]["status"] = "paid"; }
 
+        /// <summary>只有测试自己调：公会里新开一个活动（替身没有建活动的页面）。</summary>
+        public void AddGuildEvent(string id, string title)
+        {
+            lock (_lock)
+            {
+                var sync = (Dictionary<string, object>)GuildState()["sync"];
+                sync["events"] = Arr(sync, "events").Concat(new object[] { new Dictionary<string, object> {
+                    { "id", id }, { "title", title }, { "start", DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds() }, { "size", 20 }, { "by", new object[0] } } }).ToArray();
+            }
+        }
+
+        Dictionary<string, object> GuildState()
+        {
+            return _guild ?? (_guild = _json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Site, "api", "wow", "guild", "state.json"))));
+        }
+
         public static void Main(string[] args)
         {
             int port = 8765;
@@ -174,8 +190,7 @@ namespace DalvoVel.Stubs
             if (!signed) { Json(c, 401, new Dictionary<string, object>()); return true; }
             lock (_lock)
             {
-                if (_guild == null) _guild = _json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Site, "api", "wow", "guild", "state.json")));
-                var g = _guild;
+                var g = GuildState();
                 switch (path)
                 {
                     case "/api/wow/guild/sync":
