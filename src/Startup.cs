@@ -16,7 +16,7 @@ namespace DalvoVel {
 
         // 自启项只指向安装目录里的那份，临时目录里的副本之后可能被删掉
         public static string EnsureInstalled() {
-            string running = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+            string running = System.Windows.Forms.Application.ExecutablePath;
             string target = AppInfo.InstalledExe;
             try {
                 // 不是从安装目录运行，且安装目录里没有或者更老时，把当前这份拷过去
@@ -43,7 +43,7 @@ namespace DalvoVel {
         // 当前不是从安装目录运行、而安装目录里那份版本更新时，返回那份的路径
         public static string NewerInstalled() {
             try {
-                string running = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+                string running = System.Windows.Forms.Application.ExecutablePath;
                 string target = AppInfo.InstalledExe;
                 // Null when already running from the install path, so the caller never relaunches
                 // itself.

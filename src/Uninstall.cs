@@ -157,7 +157,7 @@ namespace DalvoVel
                 string abs = Path.GetFullPath(dir).TrimEnd('\\');
                 // Guard against deleting an unrelated folder: outside test mode the folder must be
                 // named DalvoVel.
-                if (!TestMode && !abs.EndsWith("\\DalvoVel", StringComparison.OrdinalIgnoreCase))
+                if (!TestMode && !abs.EndsWith(Path.DirectorySeparatorChar + "DalvoVel", StringComparison.OrdinalIgnoreCase))
                 {
                     Log.Write("卸载：目录不像更新器的，不删 " + abs);
                     return;
