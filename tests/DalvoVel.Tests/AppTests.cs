@@ -12,7 +12,7 @@ namespace DalvoVel.Tests
     public class AppTests : StubTest
     {
         /// <summary>A fresh test identity (data folder) for one run of the tray program.</summary>
-        static void Identity(bool setup = true)
+        internal static void Identity(bool setup = true)
         {
             Environment.SetEnvironmentVariable("GI_UPDATER_DATA", Temp("app"));
             Environment.SetEnvironmentVariable("GI_UPDATER_SETUP", setup ? null : "0");
