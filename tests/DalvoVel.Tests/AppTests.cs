@@ -34,6 +34,7 @@ namespace DalvoVel.Tests
                 var f = Ui.Form(app);
                 Assert.Equal("community", Ui.Get<string>(f, "_page"));
                 Ui.Pump(() => app.Last != null && !app.Busy);
+                Assert.True(app.Last.Rel != null, app.Last.Kind + " " + app.Last.Message + " " + L.Code);
                 foreach (var p in new[] { "wow", "forever", "titan", "news", "routes", "guild", "set", "community" })
                 {
                     Ui.Click(f, "nav_" + p);

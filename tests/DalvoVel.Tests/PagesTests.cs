@@ -116,7 +116,7 @@ namespace DalvoVel.Tests
                 Ui.Click(f, "rt_pay");   // signed out: pay starts sign-in
                 Ui.Pump(() => Ui.Get<string>(f, "_rtLoginCode") != "");
                 using (var wc = new WebClient()) wc.UploadString(Server.Url + "/stub/login/" + Ui.Get<string>(f, "_rtLoginCode"), "");
-                Ui.Pump(() => app.Cfg.Sess != "");
+                Ui.Pump(() => app.Cfg.Sess != "" && Ui.Get<Dictionary<string, object>>(f, "_rtBoard") != null);   // signing in reloads the board
 
                 Ui.Click(f, "rt_pay");
                 Ui.Pump(() => Ui.Get<string>(f, "_rtOrder") != "");
