@@ -51,7 +51,7 @@ namespace DalvoVel.Tests
                 Ui.Click(f, "close");
                 Assert.False(f.Visible);
                 Assert.False(f.IsDisposed);
-                app.ExitAll();
+                Ui.End(app);
             });
         }
 
@@ -73,7 +73,7 @@ namespace DalvoVel.Tests
                 Assert.True(Startup.IsOn());
                 Assert.True(Uninstall.IsRegistered());
                 Ui.Pump(() => !app.Busy);
-                Startup.Set(false);
+                Ui.End(app); Startup.Set(false);
             });
         }
 
@@ -106,7 +106,7 @@ namespace DalvoVel.Tests
                 Ui.Click(f, "tt_install");
                 Ui.Pump(() => !app.Busy);
                 Assert.Equal("1.2.0", TitanAddon.InstalledVersion(game, app.Last.Rel.Titan));
-                app.ExitAll();
+                Ui.End(app);
             });
         }
 
@@ -121,7 +121,7 @@ namespace DalvoVel.Tests
                 Assert.Equal(60000, Ui.Get<Timer>(app, "_timer").Interval);
                 ((System.Threading.EventWaitHandle)Program.ShowSignal).Set();
                 Ui.Pump(() => Ui.Form(app) != null && Ui.Form(app).Visible);
-                app.ExitAll();
+                Ui.End(app);
             });
         }
 
@@ -142,7 +142,7 @@ namespace DalvoVel.Tests
                     var app = new TrayContext(true, Game(), false);
                     var f = Ui.Form(app);
                     Ui.Pump(() => Ui.Get<string>(f, "_selfUpd") == "0.2.64");
-                    app.ExitAll();
+                    Ui.End(app);
                 });
                 Assert.Equal(exe, File.ReadAllBytes(AppInfo.InstalledExe));
             }

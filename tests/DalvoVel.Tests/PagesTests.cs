@@ -40,7 +40,7 @@ namespace DalvoVel.Tests
                 var app = Open("community"); var f = Ui.Form(app);
                 Ui.Pump(() => Ui.Get<CommunityData>(f, "_cm") != null);
                 Ui.Pump(() => Ui.Get<int>(f, "_quoteIdx") > 0, 10000);
-                app.ExitAll();
+                Ui.End(app);
             });
         }
 
@@ -64,7 +64,7 @@ namespace DalvoVel.Tests
                 Assert.Equal(2, Ui.Get<int>(f, "_tipStep"));
                 Server.MarkPaid(order);
                 Ui.Pump(() => Ui.Get<int>(f, "_tipStep") == 3);
-                app.ExitAll();
+                Ui.End(app);
             });
         }
 
@@ -80,7 +80,7 @@ namespace DalvoVel.Tests
                 Ui.Draw(f).Dispose();
                 Assert.Equal(CheeseFeed.GameDay(), app.Cfg.NewsSeen);
                 Assert.False((bool)typeof(Launcher).GetMethod("NewsUnseen", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(f, null));
-                app.ExitAll();
+                Ui.End(app);
             });
             Offline(() =>
             {
@@ -92,7 +92,7 @@ namespace DalvoVel.Tests
                     var app = Open("news"); var f = Ui.Form(app);
                     Ui.Pump(() => Ui.Get<bool>(f, "_newsFailed"));
                     Ui.Draw(f).Dispose();
-                    app.ExitAll();
+                    Ui.End(app);
                 });
             });
         }
@@ -128,7 +128,7 @@ namespace DalvoVel.Tests
                 app.Cfg.Sess = "expired";
                 Ui.Click(f, "rt_pay");
                 Ui.Pump(() => app.Cfg.Sess == "" && Ui.Get<string>(f, "_rtOverlay") == "login");
-                app.ExitAll();
+                Ui.End(app);
             });
         }
 
@@ -145,7 +145,7 @@ namespace DalvoVel.Tests
                 Assert.Equal(Outcome.Failed, app.Last.Kind);
                 Ui.Pump(() => Ui.Get<string>(f, "_cmErr") != null && Ui.Get<bool>(f, "_rtFailed"));
                 foreach (var p in new[] { "wow", "news", "set" }) { Ui.Click(f, "nav_" + p); Ui.Draw(f).Dispose(); }
-                app.ExitAll();
+                Ui.End(app);
             }));
         }
     }

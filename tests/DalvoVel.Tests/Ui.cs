@@ -48,6 +48,17 @@ namespace DalvoVel.Tests
 
         public static Launcher Form(TrayContext app) { return Get<Launcher>(app, "_form"); }
 
+        /// <summary>Exits the app and stops its timers and its window's, which this test thread would otherwise go on pumping.</summary>
+        public static void End(TrayContext app)
+        {
+            var f = Form(app);
+            app.ExitAll();
+            foreach (object o in new object[] { app, f })
+                if (o != null)
+                    foreach (var fi in o.GetType().GetFields(Any))
+                        (fi.GetValue(o) as System.Windows.Forms.Timer)?.Dispose();
+        }
+
         /// <summary>Draws the window into a bitmap the way OnPaint does, which also rebuilds the hit map.</summary>
         public static Bitmap Draw(Launcher f)
         {
