@@ -78,6 +78,33 @@ namespace DalvoVel.Tests
         }
 
         [Fact]
+        public void SettingsTogglesAreSavedAndTheExtraAddonsComeWithTheNextCheck()
+        {
+            Identity(); L.Init("zh-CN");
+            string game = Game();
+            Ui.Run(() =>
+            {
+                var app = new TrayContext(true, game, false);
+                var f = Ui.Form(app);
+                Ui.Pump(() => app.Last != null && !app.Busy);
+                Ui.Click(f, "nav_set");
+                bool auto = app.Cfg.AutoStart;
+                foreach (var id in new[] { "tg_auto", "tg_notify", "tg_tomtom", "tg_mdt", "tg_myslot", "int_plus" }) Ui.Click(f, id);
+                var saved = Config.Load();
+                Assert.Equal(!auto, saved.AutoStart);
+                Assert.Equal(!auto, Startup.IsOn());
+                Assert.True(saved.Notify && saved.InstallTomTom && saved.InstallMDT && saved.InstallMySlot);
+                Assert.Equal(7, saved.IntervalHours);
+                Ui.Click(f, "nav_wow");
+                Ui.Click(f, "pk_gear");   // choosing the main addon runs the check that brings the extras
+                Ui.Pump(() => !app.Busy);
+                foreach (var d in new[] { "TomTom", "MythicDungeonTools", "Myslot" })
+                    Assert.True(Directory.Exists(Path.Combine(game, "_retail_", "Interface", "AddOns", d)), d);
+                Ui.End(app); Startup.Set(false);
+            });
+        }
+
+        [Fact]
         public void UpdateButtonInstallsTheAddonAndTheForeverAndTitanSwitchesInstallTheirs()
         {
             Identity(); L.Init("zh-CN");
