@@ -21,6 +21,16 @@ namespace DalvoVel.Tests
             Program.ShowSignal = new System.Threading.AutoResetEvent(false);
         }
 
+        /// <summary>Starts the program with its window on a copy of the stand-in game, waits for the first check, and opens a page.</summary>
+        internal static TrayContext Open(string page)
+        {
+            var app = new TrayContext(true, Game(), false);
+            var f = Ui.Form(app);
+            Ui.Pump(() => app.Last != null && !app.Busy);
+            Ui.Click(f, "nav_" + page);
+            return app;
+        }
+
         static string Pixels(Launcher f) { using (var b = Ui.Draw(f)) using (var m = new MemoryStream()) { b.Save(m, System.Drawing.Imaging.ImageFormat.Png); return Convert.ToBase64String(SHA1.Create().ComputeHash(m.ToArray())); } }
 
         [Fact]
@@ -81,13 +91,9 @@ namespace DalvoVel.Tests
         public void SettingsTogglesAreSavedAndTheExtraAddonsComeWithTheNextCheck()
         {
             Identity(); L.Init("zh-CN");
-            string game = Game();
             Ui.Run(() =>
             {
-                var app = new TrayContext(true, game, false);
-                var f = Ui.Form(app);
-                Ui.Pump(() => app.Last != null && !app.Busy);
-                Ui.Click(f, "nav_set");
+                var app = Open("set"); var f = Ui.Form(app); string game = app.Root;
                 bool auto = app.Cfg.AutoStart;
                 foreach (var id in new[] { "tg_auto", "tg_notify", "tg_tomtom", "tg_mdt", "tg_myslot", "int_plus" }) Ui.Click(f, id);
                 var saved = Config.Load();
@@ -108,13 +114,9 @@ namespace DalvoVel.Tests
         public void UpdateButtonInstallsTheAddonAndTheForeverAndTitanSwitchesInstallTheirs()
         {
             Identity(); L.Init("zh-CN");
-            string game = Game();
             Ui.Run(() =>
             {
-                var app = new TrayContext(true, game, false);
-                var f = Ui.Form(app);
-                Ui.Pump(() => app.Last != null && !app.Busy);
-                Ui.Click(f, "nav_wow");
+                var app = Open("wow"); var f = Ui.Form(app); string game = app.Root;
                 Ui.Click(f, "pk_gear");
                 Ui.Pump(() => !app.Busy);
                 Assert.Equal(Outcome.Installed, app.Last.Kind);

@@ -15,15 +15,6 @@ namespace DalvoVel.Tests
             try { a(); } finally { AppInfo.Hosts[0] = h; }
         }
 
-        static TrayContext Open(string page)
-        {
-            var app = new TrayContext(true, Game(), false);
-            var f = Ui.Form(app);
-            Ui.Pump(() => app.Last != null && !app.Busy);
-            Ui.Click(f, "nav_" + page);
-            return app;
-        }
-
         [Fact]
         public void CommunityFeedGuildsVaultSloganAndRotatingQuotes()
         {
@@ -37,7 +28,7 @@ namespace DalvoVel.Tests
             Ui.Run(() => Ui.Pump(() => BrandStats.Slogan.Contains("30 万+") && BrandStats.Slogan.Contains("2000+")));
             Ui.Run(() =>
             {
-                var app = Open("community"); var f = Ui.Form(app);
+                var app = AppTests.Open("community"); var f = Ui.Form(app);
                 Ui.Pump(() => Ui.Get<CommunityData>(f, "_cm") != null);
                 Ui.Pump(() => Ui.Get<int>(f, "_quoteIdx") > 0, 10000);
                 Ui.End(app);
@@ -50,7 +41,7 @@ namespace DalvoVel.Tests
             AppTests.Identity(); L.Init("zh-CN");
             Ui.Run(() =>
             {
-                var app = Open("community"); var f = Ui.Form(app);
+                var app = AppTests.Open("community"); var f = Ui.Form(app);
                 Ui.Pump(() => Ui.Get<CommunityData>(f, "_cm") != null);
                 Ui.Click(f, "tip_open");
                 Assert.Equal(1, Ui.Get<int>(f, "_tipStep"));
@@ -74,7 +65,7 @@ namespace DalvoVel.Tests
             AppTests.Identity(); L.Init("zh-CN");
             Ui.Run(() =>
             {
-                var app = Open("news"); var f = Ui.Form(app);
+                var app = AppTests.Open("news"); var f = Ui.Form(app);
                 Ui.Pump(() => Ui.Get<Dictionary<string, object>>(f, "_news") != null);
                 Assert.Equal(CheeseFeed.GameDay(), CommunityData.S(Ui.Get<Dictionary<string, object>>(f, "_news"), "gameDay"));
                 Ui.Draw(f).Dispose();
@@ -89,7 +80,7 @@ namespace DalvoVel.Tests
                 Assert.Null(CheeseFeed.Fetch());
                 Ui.Run(() =>
                 {
-                    var app = Open("news"); var f = Ui.Form(app);
+                    var app = AppTests.Open("news"); var f = Ui.Form(app);
                     Ui.Pump(() => Ui.Get<bool>(f, "_newsFailed"));
                     Ui.Draw(f).Dispose();
                     Ui.End(app);
@@ -103,7 +94,7 @@ namespace DalvoVel.Tests
             AppTests.Identity(); L.Init("zh-CN");
             Ui.Run(() =>
             {
-                var app = Open("routes"); var f = Ui.Form(app);
+                var app = AppTests.Open("routes"); var f = Ui.Form(app);
                 Ui.Pump(() => Ui.Get<Dictionary<string, object>>(f, "_rtDgIdx") != null);
                 Ui.Draw(f).Dispose();
                 Assert.Equal("spec", Ui.Get<string>(f, "_rtOverlay"));   // no spec saved yet: the picker opens by itself
