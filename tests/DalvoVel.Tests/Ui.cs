@@ -63,7 +63,7 @@ namespace DalvoVel.Tests
         public static Bitmap Draw(Launcher f)
         {
             var bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height);
-            using (var g = Graphics.FromImage(bmp)) typeof(Launcher).GetMethod("Paint", Any).Invoke(f, new object[] { g });
+            using (var g = Graphics.FromImage(bmp)) typeof(Launcher).GetMethod("PaintWindow", Any).Invoke(f, new object[] { g });
             return bmp;
         }
 
