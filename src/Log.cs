@@ -3,7 +3,7 @@ using System.IO;
 
 namespace DalvoVel
 {
-    /// <summary>数据目录里的 updater.log，一次一行带时间；满 1 MB 换成 .old。绝不抛异常。</summary>
+    /// <summary>数据目录里的 updater.log，一次一行带时间。绝不抛异常。</summary>
     public static class Log
     {
         static readonly object _lock = new object();
@@ -15,7 +15,6 @@ namespace DalvoVel
                 lock (_lock)
                 {
                     string p = Path.Combine(AppInfo.DataDir, "updater.log");
-                    if (File.Exists(p) && new FileInfo(p).Length > 1024 * 1024) { File.Copy(p, p + ".old", true); File.Delete(p); }
                     File.AppendAllText(p, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + msg + Environment.NewLine);
                 }
             }
