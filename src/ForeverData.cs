@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 
@@ -92,7 +91,7 @@ namespace DalvoVel
                         var dd = data as Dictionary<string, object>;
                         if (dd == null || dd.Count == 0) continue;
                         string json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(new Dictionary<string, object> { { "client", f.Name }, { "data", dd } });
-                        string hash = Sha(json), prev;
+                        string hash = TitanObs.Hash(json), prev;
                         if (done.TryGetValue(sv, out prev) && prev == hash) continue;
                         tried++;
                         long n; int st = Post(json, out n);
@@ -125,7 +124,7 @@ namespace DalvoVel
                 foreach (var kv in d)
                 {
                     if (NameKeys.Contains(kv.Key) || off.Contains(kv.Key.ToLowerInvariant())) continue;
-                    r[kv.Key.Contains("-") ? Sha(kv.Key).Substring(0, 8) : kv.Key] = Anon(kv.Value, off);
+                    r[kv.Key.Contains("-") ? TitanObs.Hash(kv.Key).Substring(0, 8) : kv.Key] = Anon(kv.Value, off);
                 }
                 return r;
             }
@@ -163,11 +162,6 @@ namespace DalvoVel
                 catch { }
             }
             return 0;
-        }
-
-        static string Sha(string s)
-        {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "").Substring(0, 24).ToLowerInvariant();
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -202,7 +201,7 @@ namespace DalvoVel
                     if (data == null || data.Count == 0) continue;
                     string client = f; for (int i = 0; i < 5; i++) client = Path.GetDirectoryName(client);
                     var body = new Dictionary<string, object> { { "game", GameOfClient(client) }, { "region", RetailRolled.Region(client) }, { "data", data } };
-                    string hash = Hash(new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(body));
+                    string hash = TitanObs.Hash(new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(body));
                     string prev; if (done.TryGetValue(f, out prev) && prev == hash) continue;
                     tried++;
                     Dictionary<string, object> j; string host, ck;
@@ -233,10 +232,6 @@ namespace DalvoVel
         static void SaveUpDone(Dictionary<string, string> d)
         {
             try { File.WriteAllLines(UpDonePath, d.Select(kv => kv.Key + "\t" + kv.Value).ToArray(), Encoding.UTF8); } catch { }
-        }
-        static string Hash(string s)
-        {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "").Substring(0, 24).ToLowerInvariant();
         }
 
         /// <summary>报名活动 / 响应叫人；返回 HTTP 状态（0 = 哪台都没连上）。</summary>

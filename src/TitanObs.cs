@@ -196,7 +196,7 @@ namespace DalvoVel
             }
         }
 
-        static string Hash(string s)
+        internal static string Hash(string s)
         {
             // Uses the first 24 hex characters (96 bits) of SHA-256 as the fingerprint of what was
             // sent.
