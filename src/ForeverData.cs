@@ -82,10 +82,7 @@ namespace DalvoVel
                         object data;
                         try
                         {
-                            string text;
-                            using (var s = new FileStream(sv, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                            using (var r = new StreamReader(s, Encoding.UTF8)) text = r.ReadToEnd();
-                            data = Anon(TitanObs.ToJson(LuaLit.Global(text, DbName), 0), fm.UploadOff);
+                            data = Anon(TitanObs.ToJson(LuaLit.Global(TitanObs.ReadShared(sv), DbName), 0), fm.UploadOff);
                         }
                         catch (Exception e) { Log.Write("无限版存档读不了（下一轮再试）: " + e.Message); continue; }
                         var dd = data as Dictionary<string, object>;

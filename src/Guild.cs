@@ -192,10 +192,7 @@ namespace DalvoVel
                     Dictionary<string, object> data;
                     try
                     {
-                        string text;
-                        using (var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                        using (var rd = new StreamReader(s, Encoding.UTF8)) text = rd.ReadToEnd();
-                        data = TitanObs.ToJson(LuaLit.Global(text, "GuildInsightDB"), 0) as Dictionary<string, object>;
+                        data = TitanObs.ToJson(LuaLit.Global(TitanObs.ReadShared(f), "GuildInsightDB"), 0) as Dictionary<string, object>;
                     }
                     catch (Exception e) { Log.Write("读 GuildInsight 存档失败: " + e.Message); continue; }
                     if (data == null || data.Count == 0) continue;

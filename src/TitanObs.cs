@@ -79,7 +79,7 @@ namespace DalvoVel
         }
 
         // 只读 + 容忍对方写锁（魔兽退出自动 /reload、关游戏的 flush）
-        static string ReadShared(string p)
+        internal static string ReadShared(string p)
         {
             // Sharing ReadWrite | Delete lets the read succeed while the game holds the file open
             // or rewrites it.
