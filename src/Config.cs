@@ -40,10 +40,7 @@ namespace DalvoVel
                     if (File.Exists(FilePath)) c = new JavaScriptSerializer().Deserialize<Config>(File.ReadAllText(FilePath));
             }
             catch (Exception ex) { Log.Write("读配置失败，用默认值: " + ex.Message); }
-            c = c ?? new Config();
-            foreach (var f in typeof(Config).GetFields())
-                if (f.FieldType == typeof(string) && f.GetValue(c) == null) f.SetValue(c, "");
-            return c;
+            return c ?? new Config();
         }
 
         /// <summary>写临时文件再替换；多个线程都会调。这一版存过的配置都标 SetupKnown。</summary>

@@ -65,14 +65,13 @@ namespace DalvoVel
             try
             {
                 if (string.IsNullOrEmpty(root) || fm == null || cfg == null || !cfg.UploadForever) return;
-                if (fm.UploadOff.Contains("all") || fm.UploadOff.Contains("*")) return;
                 if (!manual && _sw.IsRunning && _sw.ElapsedMilliseconds < GapMs) return;
                 _sw.Restart();
                 var done = File.Exists(DonePath) ? File.ReadAllLines(DonePath).Select(l => l.Split('\t')).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]) : new Dictionary<string, string>();
                 int sent = 0, fail = 0, tried = 0; long recs = 0;
                 foreach (var f in ForeverAddon.Targets(root, fm))
                 {
-                    if (fm.UploadOff.Contains(f.Name.ToLowerInvariant()) || fm.UploadOff.Contains((f.Product ?? "").ToLowerInvariant()) || DevData.NoData(f.Dir)) continue;
+                    if (DevData.NoData(f.Dir)) continue;
                     string acct = Path.Combine(f.Dir, "WTF", "Account");
                     if (!Directory.Exists(acct)) continue;
                     foreach (var a in Directory.GetDirectories(acct).Take(20))
@@ -82,7 +81,7 @@ namespace DalvoVel
                         object data;
                         try
                         {
-                            data = Anon(TitanObs.ToJson(LuaLit.Global(TitanObs.ReadShared(sv), DbName), 0), fm.UploadOff);
+                            data = Anon(LuaLit.Plain(LuaLit.Global(TitanObs.ReadShared(sv), DbName)), fm.UploadOff);
                         }
                         catch (Exception e) { Log.Write("无限版存档读不了（下一轮再试）: " + e.Message); continue; }
                         var dd = data as Dictionary<string, object>;
@@ -103,7 +102,6 @@ namespace DalvoVel
                     UpState.TryAt = DateTime.Now; UpState.Fail = fail;
                     if (sent > 0) { UpState.OkAt = UpState.TryAt; UpState.OkSent = sent; UpState.OkRecs = recs; }
                     File.WriteAllLines(DonePath, done.Select(kv => kv.Key + "\t" + kv.Value).ToArray());
-                    Telemetry.Send("fv_up", new Dictionary<string, object> { { "n", sent }, { "recs", recs }, { "fail", fail } });
                     Log.Write("无限版数据上传：" + sent + " 份，入库 " + recs + " 条，失败 " + fail);
                 }
                 UpState.Save();

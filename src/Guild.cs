@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -66,7 +65,7 @@ namespace DalvoVel
                 lock (Lock)
                 {
                     LastErr = st == 0 || st >= 500 ? "net" : st == 401 ? "auth" : "http " + st;
-                    if (st == 401) { Last = null; Loot = null; }
+                    if (st == 401) { Last = null; Loot = null; cfg.Sess = ""; cfg.Save(); }
                 }
                 Log.Write("公会包拉取失败 HTTP " + st);
                 return;
@@ -126,12 +125,9 @@ namespace DalvoVel
             if (!cfg.GuildOutside) { _presencePref = ""; return; }
             string pref = "on" + (cfg.GuildZone ? "+zone" : "");
             if (!force && pref == _presencePref && (DateTime.Now - _presenceAt).TotalMinutes < PresenceGapMin) return;
-            bool running;
-            try { running = new[] { "Wow", "WowB", "WowT", "WowClassic" }.Any(n => Process.GetProcessesByName(n).Length > 0); } catch { running = false; }
-            if (!running) return;
+            if (!Updater.GameRunning()) return;
             _presenceAt = DateTime.Now; _presencePref = pref;
-            var body = new Dictionary<string, object> { { "game", ShownGame == "" ? "retail" : ShownGame } };
-            if (cfg.GuildZone) body["zone"] = "";
+            var body = new Dictionary<string, object> { { "game", ShownGame == "" ? "retail" : ShownGame }, { "zone", cfg.GuildZone } };
             Dictionary<string, object> j; string host, ck;
             RouteApi.Call("POST", "/api/wow/guild/presence", body, cfg, out j, out host, out ck);
         }
@@ -192,7 +188,7 @@ namespace DalvoVel
                     Dictionary<string, object> data;
                     try
                     {
-                        data = TitanObs.ToJson(LuaLit.Global(TitanObs.ReadShared(f), "GuildInsightDB"), 0) as Dictionary<string, object>;
+                        data = LuaLit.Plain(LuaLit.Global(TitanObs.ReadShared(f), "GuildInsightDB")) as Dictionary<string, object>;
                     }
                     catch (Exception e) { Log.Write("读 GuildInsight 存档失败: " + e.Message); continue; }
                     if (data == null || data.Count == 0) continue;
@@ -204,6 +200,7 @@ namespace DalvoVel
                     Dictionary<string, object> j; string host, ck;
                     int st = RouteApi.Call("POST", "/api/wow/guild/up", body, cfg, out j, out host, out ck);
                     if (st == 200) { done[f] = hash; object o; if (j != null && j.TryGetValue("n", out o)) n += Convert.ToInt32(o); }
+                    else if (st == 401) { fail++; code = st; cfg.Sess = ""; cfg.Save(); break; }
                     else if (st >= 400 && st < 500 && st != 429) { done[f] = hash; fail++; code = st; Log.Write("公会上行被拒 HTTP " + st); }
                     else { fail++; code = st; }
                 }

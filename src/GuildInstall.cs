@@ -137,7 +137,7 @@ namespace DalvoVel
             if (progress == null) progress = delegate { };
             if (m == null || !m.HasPackage || (string.IsNullOrEmpty(root) && string.IsNullOrEmpty(fvRoot))) return "";
             var notes = new List<string>();
-            string zip = null;
+            string zip = null, file = Path.Combine(Path.GetTempPath(), "gi-guild-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".zip");
             try
             {
                 foreach (var client in Targets(root, fvRoot))
@@ -156,9 +156,9 @@ namespace DalvoVel
                         // it; all clients share that file.
                         if (zip == null)
                         {
-                            zip = Path.Combine(Path.GetTempPath(), "gi-guild-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".zip");
                             progress(94, L.S("正在下载 GuildInsight 公会插件 ", "Downloading GuildInsight ") + m.Version + "…");
-                            Download(m, zip);
+                            Download(m, file);
+                            zip = file;
                         }
                         InstallInto(client, zip, m);
                         changed = true;
@@ -178,7 +178,7 @@ namespace DalvoVel
                     }
                 }
             }
-            finally { if (zip != null) { try { File.Delete(zip); } catch { } } }
+            finally { try { File.Delete(file); } catch { } }
             return string.Join(L.S("；", "; "), notes.Distinct().ToArray());
         }
 

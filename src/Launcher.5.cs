@@ -13,7 +13,7 @@ namespace DalvoVel
         // —— 玩家社区 ——
         void DrawCommunity(Graphics g)
         {
-            EnsureCommunity(false, true);
+            if (_cmErr == null) EnsureCommunity(false, true);
             float x = 100, W = 1080 - x - 24;
             var hero = new RectangleF(x, 20, W, 76);
             using (var p = Round(hero, 14))

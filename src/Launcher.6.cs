@@ -97,9 +97,9 @@ namespace DalvoVel
                 _cbChar.DrawItem += (sender, e) =>
                 {
                     if (e.Index < 0) return;
-                    bool hi = (e.State & DrawItemState.Selected) != 0;
-                    using (var bg = new SolidBrush(hi ? Color.FromArgb(66, 53, 25) : Color.FromArgb(28, 31, 38))) e.Graphics.FillRectangle(bg, e.Bounds);
-                    using (var tb = new SolidBrush(hi ? CGold : CTxt)) e.Graphics.DrawString(Convert.ToString(_cbChar.Items[e.Index]), _cbChar.Font, tb, e.Bounds.X + 6, e.Bounds.Y + 2);
+                    bool sel = (e.State & DrawItemState.Selected) != 0;
+                    using (var bg = new SolidBrush(sel ? Color.FromArgb(66, 53, 25) : Color.FromArgb(28, 31, 38))) e.Graphics.FillRectangle(bg, e.Bounds);
+                    using (var tb = new SolidBrush(sel ? CGold : CTxt)) e.Graphics.DrawString(Convert.ToString(_cbChar.Items[e.Index]), _cbChar.Font, tb, e.Bounds.X + 6, e.Bounds.Y + 2);
                 };
                 _cbChar.SelectedIndexChanged += delegate
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 
 namespace DalvoVel
@@ -35,6 +36,19 @@ namespace DalvoVel
                 if (t != null) return t;
             }
             return null;
+        }
+
+        /// <summary>整张表按 JSON 的形状原样转出（不截断）：纯数组表成列表，其它成字符串键的字典；nan / inf 成 null。</summary>
+        public static object Plain(object v)
+        {
+            var s = v as string; if (s != null) return Fix(s);
+            if (v is double && (double.IsNaN((double)v) || double.IsInfinity((double)v))) return null;
+            var t = v as Table; if (t == null) return v;
+            if (t.Named.Count == 0) return t.List.Select(Plain).ToList();
+            var o = new Dictionary<string, object>();
+            for (int i = 0; i < t.List.Count; i++) if (t.List[i] != null) o[(i + 1).ToString(CultureInfo.InvariantCulture)] = Plain(t.List[i]);
+            foreach (var kv in t.Named) o[Fix(kv.Key)] = Plain(kv.Value);
+            return o;
         }
 
         /// <summary>把逐字节转义进来的 UTF-8（U+0080–U+00FF 的连续一段）还原成文字；不是合法 UTF-8 的原样保留。</summary>

@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 
 namespace DalvoVel
 {
-    /// <summary>插件更新记录：数据目录里的 update_history.txt，一行「时间\t名字\t版本」，只留最近 500 行。首页「本月已帮你更新 N 次」读它。</summary>
+    /// <summary>插件更新记录：数据目录里的 update_history.txt，一行「时间\t名字\t版本」。首页「本月已帮你更新 N 次」读它。</summary>
     public static class UpdHist
     {
         static readonly object _lock = new object();
@@ -19,9 +18,7 @@ namespace DalvoVel
             {
                 lock (_lock)
                 {
-                    var lines = File.Exists(FilePath) ? File.ReadAllLines(FilePath).ToList() : new List<string>();
-                    lines.Add(DateTime.Now.ToString(Fmt, CultureInfo.InvariantCulture) + "\t" + name + "\t" + version);
-                    File.WriteAllLines(FilePath, lines.Skip(Math.Max(0, lines.Count - 500)));
+                    File.AppendAllLines(FilePath, new[] { DateTime.Now.ToString(Fmt, CultureInfo.InvariantCulture) + "\t" + name + "\t" + version });
                 }
             }
             catch (Exception ex) { Log.Write("记更新历史失败: " + ex.Message); }

@@ -151,7 +151,11 @@ namespace DalvoVel.Stubs
                     if (!signed) { Json(c, 401, new Dictionary<string, object>()); return true; }
                     {
                         var o = NewOrder(path.Contains("mdt") ? "mdt" : "feature", req);
-                        if (Convert.ToString(Get(req, "channel")) == "kofi") o["url"] = "https://ko-fi.com/s/" + o["order"];
+                        if (Convert.ToString(Get(req, "channel")) == "kofi")
+                        {
+                            o["url"] = "https://ko-fi.com/s/" + o["order"];
+                            lock (_lock) o["code"] = Orders[(string)o["order"]]["code"] = "KF-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+                        }
                         Json(c, 200, o); return true;
                     }
             }

@@ -105,7 +105,8 @@ namespace DalvoVel.Tests
                 Ui.Click(f, "pk_gear");   // choosing the main addon runs the check that brings the extras
                 Ui.Pump(() => !app.Busy);
                 foreach (var d in new[] { "TomTom", "MythicDungeonTools", "Myslot" })
-                    Assert.True(Directory.Exists(Path.Combine(game, "_retail_", "Interface", "AddOns", d)), d);
+                    Assert.True(File.Exists(Path.Combine(game, "_retail_", "Interface", "AddOns", d, d + ".toc")), d);
+                Assert.StartsWith("v4.0.1", File.ReadAllText(Path.Combine(game, "_retail_", "Interface", "AddOns", "TomTom", ".gi_3p.txt")));
                 Ui.End(app); Startup.Set(false);
             });
         }
@@ -135,6 +136,8 @@ namespace DalvoVel.Tests
                 Ui.Click(f, "tt_install");
                 Ui.Pump(() => !app.Busy);
                 Assert.Equal("1.2.0", TitanAddon.InstalledVersion(game, app.Last.Rel.Titan));
+                Ui.Click(f, "nav_wow");
+                Assert.StartsWith("本月已帮你更新插件 2 次", (string)typeof(Launcher).GetMethod("HomeTipCount", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(f, null));
                 Ui.End(app);
             });
         }

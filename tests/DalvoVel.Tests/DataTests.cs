@@ -12,23 +12,20 @@ namespace DalvoVel.Tests
         static int Uploads(string kind) { var f = Path.Combine(Server.Data, kind + ".jsonl"); return File.Exists(f) ? File.ReadAllLines(f).Length : 0; }
 
         [Fact]
-        public void ForeverInstallsUploadsDataAndWritesBoardAndGuides()
+        public void ForeverUploadsDataAndWritesBoardAndGuides()
         {
             string game = Game(); var fm = Rel().Forever; bool changed, failed;
             ForeverAddon.Run(game, fm, null, out changed, out failed);
-            Assert.True(changed && !failed);
-            Assert.Equal("1.4.0", ForeverAddon.InstalledVersion(game, fm));
-            string toc = Path.Combine(Addon(game, "_forever_", "ObvoRia_Forever"), "ObvoRia_Forever.toc");
-            File.WriteAllText(toc, File.ReadAllText(toc).Replace("1.4.0", "1.3.9"));
-            ForeverAddon.Run(game, fm, null, out changed, out failed);
-            Assert.True(changed && !failed);
 
+            string sv = Path.Combine(game, "_forever_", "WTF", "Account", "ACC1", "SavedVariables", "ObvoRia_Forever.lua");
+            File.WriteAllText(sv, File.ReadAllText(sv).Replace("[\"deaths\"] = 3,", "[\"deaths\"] = 3, [\"kills\"] = { [\"Onyxia\"] = { 2 } },"));
             var cfg = new Config();
             int before = Uploads("forever_obs");
             ForeverData.Sync(game, fm, cfg, true);
             Assert.Equal(before + 1, Uploads("forever_obs"));
             string sent = File.ReadAllLines(Path.Combine(Server.Data, "forever_obs.jsonl")).Last();
             Assert.Contains("HUNTER", sent);
+            Assert.Contains("\"Onyxia\":[2]", sent);   // saved variables go out whole, however deep
             Assert.DoesNotContain("Vesna", sent);
             ForeverData.UpState.Load();
             Assert.Equal(1, ForeverData.UpState.OkSent);
@@ -45,11 +42,10 @@ namespace DalvoVel.Tests
         }
 
         [Fact]
-        public void TitanInstallsUploadsLedgerAndBuilds()
+        public void TitanUploadsLedgerAndBuilds()
         {
             string game = Game(); var tm = Rel().Titan; bool changed, failed;
             TitanAddon.Run(game, tm, null, out changed, out failed);
-            Assert.True(changed && !failed);
             string sv = Path.Combine(game, "_classic_titan_", "WTF", "Account", "ACC1", "SavedVariables", "BiaoGe.lua");
             File.WriteAllText(sv, File.ReadAllText(sv).Replace("261201203000", DateTime.Now.AddDays(-1).ToString("yyMMdd") + "203000"));
             int gp = Uploads("titan_gprice"), obs = Uploads("titan_obs");

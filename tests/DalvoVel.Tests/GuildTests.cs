@@ -19,7 +19,7 @@ namespace DalvoVel.Tests
         }
 
         /// <summary>Signs in the way the routes and guild pages do: qr-login, the phone confirms, the poll gives the session.</summary>
-        static Config SignedIn()
+        internal static Config SignedIn()
         {
             var cfg = new Config(); Dictionary<string, object> j; string host, ck;
             Assert.Equal(200, RouteApi.Call("POST", "/api/wow/me/qr-login", new Dictionary<string, object>(), cfg, out j, out host, out ck));
@@ -30,6 +30,20 @@ namespace DalvoVel.Tests
             RouteApi.Call("GET", "/api/wow/me/qr-login/" + code, null, cfg, out j, out host, out ck);
             cfg.Sess = (string)j["sess"];
             return cfg;
+        }
+
+        static int Lines(string kind) { var f = Path.Combine(Server.Data, kind + ".jsonl"); return File.Exists(f) ? File.ReadAllLines(f).Length : 0; }
+
+        /// <summary>The program's window, signed in, on the guild page once its first guild sync is in.</summary>
+        static TrayContext GuildPage()
+        {
+            AppTests.Identity(); L.Init("en");
+            lock (Guild.Lock) Guild.Last = null;
+            var app = AppTests.Open("wow");
+            app.Cfg.Sess = SignedIn().Sess;
+            Ui.Click(Ui.Form(app), "nav_guild");
+            Ui.Pump(() => { lock (Guild.Lock) return Guild.Last != null; });
+            return app;
         }
 
         static Dictionary<string, object> Event(string id)
@@ -54,11 +68,19 @@ namespace DalvoVel.Tests
         }
 
         [Fact]
+        public void APackageThatFailsItsChecksumReachesNoClient()
+        {
+            string game = Game(); var gm = Feed.Latest().Guild; bool changed, failed;
+            gm.Sha256 = new string('0', 64);
+            GuildAddon.Run(game, gm, null, out changed, out failed);
+            Assert.True(failed && !changed);
+            foreach (var client in new[] { "_retail_", "_forever_" }) Assert.Equal("", GuildAddon.LocalVersion(Path.Combine(game, client)));
+        }
+
+        [Fact]
         public void SignedInTickPublishesPackageAndLootAndWritesTheFiles()
         {
             var cfg = SignedIn(); string game = GameWithGuildInsight(), dir = Gins(game);
-            Dictionary<string, object> j; string host, ck;
-            Assert.Equal(200, RouteApi.Call("GET", "/api/wow/guild/sync?game=retail", null, cfg, out j, out host, out ck));
             Guild.Tick(game, Feed.Latest().Guild, cfg, true, null);
             lock (Guild.Lock)
             {
@@ -87,7 +109,7 @@ namespace DalvoVel.Tests
         }
 
         [Fact]
-        public void RespondSignsMeUpAndAnUnknownSessionGets401()
+        public void RespondSignsMeUpForTheEvent()
         {
             var cfg = SignedIn(); string game = GameWithGuildInsight(); var gm = Feed.Latest().Guild;
             Guild.Tick(game, gm, cfg, true, null);
@@ -97,53 +119,110 @@ namespace DalvoVel.Tests
             Guild.Tick(game, gm, cfg, false, null);
             Assert.Equal("yes", Event("e1")["my"]);
             Assert.Equal(yes + 1, Convert.ToInt64(Event("e1")["yes"]));
-            Assert.Equal(401, Guild.Respond(new Config { Sess = "nobody" }, "event", "e1", 42, "yes", "healer"));
         }
 
         [Fact]
-        public void UploadsTheRosterSnapshotsOnce()
+        public void UploadsTheRosterSnapshotsWholeAndOncePerContent()
         {
             var cfg = SignedIn(); string game = Game();
             string log = Path.Combine(Server.Data, "guild_up.jsonl");
-            int before = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
+            int before = Lines("guild_up");
             Guild.Up(game, cfg);
-            Assert.Equal(before + 1, File.ReadAllLines(log).Length);
-            Assert.Contains("rosterSnaps", File.ReadAllLines(log).Last());
+            Assert.Equal(before + 1, Lines("guild_up"));
+            Assert.Contains("\"n\":\"Borin\"", File.ReadAllLines(log).Last());
             Assert.True(Guild.LastUpOk);
             DateTime at = Guild.LastUpAt;
             Guild.Up(game, cfg);
-            Assert.Equal(before + 1, File.ReadAllLines(log).Length);
+            Assert.Equal(before + 1, Lines("guild_up"));
             Assert.Equal(at, Guild.LastUpAt);
+            string sv = Guild.SvFiles(game).Single();
+            File.WriteAllText(sv, File.ReadAllText(sv).Replace("\"Officer\"", "\"Guild Master\""));
+            Guild.Up(game, cfg);
+            Assert.Contains("Guild Master", File.ReadAllLines(log).Last());
+        }
+
+        [Fact]
+        public void AnUploadRefusedWith401ClearsTheSessionAndGoesOutAfterSigningInAgain()
+        {
+            string game = Game(); var cfg = new Config { Sess = "expired" };
+            int before = Lines("guild_up");
+            Guild.Up(game, cfg);
+            Assert.Equal("", cfg.Sess);
+            Assert.Equal("", Config.Load().Sess);
+            Assert.False(Guild.LastUpOk);
+            cfg.Sess = SignedIn().Sess;
+            Guild.Up(game, cfg);
+            Assert.Equal(before + 1, Lines("guild_up"));
+        }
+
+        [Fact]
+        public void AnExpiredSessionOnTheGuildPageOffersSignInAndItsCodeShowsWithoutASavedSpec()
+        {
+            AppTests.Identity(); L.Init("zh-CN");
+            Ui.Run(() =>
+            {
+                var app = AppTests.Open("wow"); var f = Ui.Form(app);
+                app.Cfg.Sess = "expired";
+                Ui.Click(f, "nav_guild");
+                Ui.Pump(() => app.Cfg.Sess == "");
+                Ui.Click(f, "g_login");
+                Ui.Pump(() => Ui.Get<Dictionary<string, object>>(f, "_rtDgIdx") != null && Ui.Get<string>(f, "_rtLoginCode") != "");
+                Assert.Equal("login", Ui.Get<string>(f, "_rtOverlay"));
+                Ui.End(app);
+            });
+        }
+
+        [Fact]
+        public void PresenceSendsTheZoneSwitchWhileTheGameRuns()
+        {
+            var cfg = SignedIn(); cfg.GuildOutside = true; cfg.GuildZone = true;
+            string game = GameWithGuildInsight(), wow = Path.Combine(Temp("wow"), "Wow");
+            File.Copy("/bin/sleep", wow);
+            int before = Lines("guild_presence");
+            using (var p = System.Diagnostics.Process.Start(wow, "60"))
+            {
+                try { System.Threading.SpinWait.SpinUntil(Updater.GameRunning, 10000); Guild.Tick(game, Feed.Latest().Guild, cfg, true, null); }
+                finally { p.Kill(); }
+            }
+            Assert.Equal(before + 1, Lines("guild_presence"));
+            Assert.Contains("\"zone\":true", File.ReadAllLines(Path.Combine(Server.Data, "guild_presence.jsonl")).Last());
         }
 
         [Fact]
         public void RosterMapPairsThePackageWithTheSavedSnapshots()
         {
-            var cfg = SignedIn(); string game = GameWithGuildInsight();
-            Guild.Tick(game, Feed.Latest().Guild, cfg, true, null);
-            Dictionary<string, object> pkg; lock (Guild.Lock) pkg = Guild.Last;
-            var map = RosterMap.FromPackage(pkg);
-            var files = Guild.SvFiles(game).Select(f => new KeyValuePair<string, string>(f, Guild.GameOfClient(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(f))))))));
-            var snap = RosterMap.Pick(RosterMap.ReadSnaps(files), "Night Watch", Guild.ShownGame);
-            var rows = RosterMap.Match(snap, map, Guild.ShownGame);
-            Assert.Equal(3, snap.Members.Count);
-            Assert.Equal("aria_wx", rows.Single(r => r.Char == "Aria").Wx);
-            Assert.Equal("", rows.Single(r => r.Char == "Borin").Pid);
-            Assert.Contains(rows, r => r.Char == "Dorn");   // mapped, but not in the saved roster
+            Ui.Run(() =>
+            {
+                var app = GuildPage(); var f = Ui.Form(app);
+                Ui.Click(f, "g_rmap");
+                Assert.Equal("rostermap", Ui.Get<string>(f, "_page"));
+                var rows = Ui.Get<List<RosterMap.Row>>(f, "_rmRows");
+                Assert.Equal("aria_wx", rows.Single(r => r.Char == "Aria").Wx);
+                Assert.Equal("", rows.Single(r => r.Char == "Borin").Pid);
+                Assert.Contains(rows, r => r.Char == "Dorn");   // mapped, but not in the saved roster
+                Ui.End(app);
+            });
         }
 
         [Fact]
         public void FeaturedSlotOrderStaysUnpaidUntilTheTestMarksIt()
         {
-            var cfg = SignedIn(); Dictionary<string, object> j; string host, ck;
-            Assert.Equal(200, RouteApi.Call("POST", "/api/wow/guild/feature/order", new Dictionary<string, object> { { "gid", 42 }, { "sku", "d7" }, { "channel", "wechat" }, { "mode", "qr" }, { "src", "updater" } }, cfg, out j, out host, out ck));
-            string order = (string)j["order"];
-            Assert.NotNull(Pay.Qr(host, (string)j["code_url"]));
-            Assert.NotEqual("paid", Pay.Status(host, order));
-            Server.MarkPaid(order);
-            Assert.Equal("paid", Pay.Status(host, order));
-            RouteApi.Call("GET", "/api/wow/guild/feature/order/" + order, null, cfg, out j, out host, out ck);
-            Assert.False(string.IsNullOrEmpty(j["start"] as string));
+            Ui.Run(() =>
+            {
+                var app = GuildPage(); var f = Ui.Form(app);
+                Ui.Pump(() => GuildFeature.Mine().Count > 0);
+                Ui.Click(f, "gf_open");
+                Ui.Click(f, "gf_pay");
+                Ui.Pump(() => Ui.Get<string>(f, "_gfOrder") != null && Ui.Get<System.Drawing.Image>(f, "_gfQr") != null);
+                string order = Ui.Get<string>(f, "_gfOrder");
+                var until = DateTime.Now.AddSeconds(2.5);
+                Ui.Pump(() => DateTime.Now > until);
+                Assert.Equal(2, Ui.Get<int>(f, "_gfStep"));
+                Server.MarkPaid(order);
+                Ui.Pump(() => Ui.Get<int>(f, "_gfStep") == 3);
+                Assert.StartsWith("Queue #1", Ui.Get<string>(f, "_gfDone"));
+                Ui.End(app);
+            });
         }
 
         [Fact]

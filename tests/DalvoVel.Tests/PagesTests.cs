@@ -100,6 +100,10 @@ namespace DalvoVel.Tests
                 Assert.Equal("spec", Ui.Get<string>(f, "_rtOverlay"));   // no spec saved yet: the picker opens by itself
                 Ui.Click(f, "rt_pick|63");
                 Assert.Equal("63", app.Cfg.MdtSpec);
+                Ui.Click(f, "rt_dg|the-stonevault");   // no board for this spec: 404
+                Ui.Pump(() => Ui.Get<string>(f, "_rtErr") != "");
+                Ui.Draw(f).Dispose();
+                Assert.Equal(1, Server.Requests.Count(q => q.StartsWith("GET /api/wow/mdt/board/the-stonevault")));
                 Ui.Click(f, "rt_dg|ara-kara");
                 Ui.Pump(() => Ui.Get<Dictionary<string, object>>(f, "_rtBoard") != null);
                 Assert.Equal(5, CommunityData.Arr(Ui.Get<Dictionary<string, object>>(f, "_rtBoard"), "entries").Count);
@@ -124,6 +128,27 @@ namespace DalvoVel.Tests
         }
 
         [Fact]
+        public void RouteUnlockInTraditionalChineseShowsTheKofiCodeAndPollsTheUnpaidOrder()
+        {
+            AppTests.Identity(); L.Init("zh-TW");
+            Ui.Run(() =>
+            {
+                var app = new TrayContext(true, Game(), false); var f = Ui.Form(app);
+                app.Cfg.Sess = GuildTests.SignedIn().Sess; app.Cfg.MdtSpec = "63";
+                Ui.Pump(() => app.Last != null && !app.Busy);
+                Ui.Click(f, "nav_routes");
+                Ui.Pump(() => Ui.Get<Dictionary<string, object>>(f, "_rtBoard") != null);
+                Ui.Click(f, "rt_pay");
+                Ui.Pump(() => Ui.Get<string>(f, "_rtKfCode") != "");
+                Assert.Equal("kofi", Ui.Get<string>(f, "_rtOverlay"));
+                string order = Ui.Get<string>(f, "_rtOrder");
+                Ui.Pump(() => Server.Requests.Contains("GET /api/wow/pay/status/" + order));
+                Assert.Equal("pending", Pay.Status(Server.Url, order));
+                Ui.End(app);
+            });
+        }
+
+        [Fact]
         public void WithNoServerEachPageShowsItsOwnError()
         {
             AppTests.Identity(); L.Init("zh-CN");
@@ -131,11 +156,20 @@ namespace DalvoVel.Tests
             {
                 var app = new TrayContext(true, Game(), false); var f = Ui.Form(app);
                 Ui.Draw(f).Dispose();   // the community page starts its fetch
+                Ui.Pump(() => Ui.Get<string>(f, "_cmErr") != null);
+                Ui.Draw(f).Dispose();   // a repaint keeps the error and starts no new fetch
+                Assert.NotNull(Ui.Get<string>(f, "_cmErr"));
                 Ui.Click(f, "nav_routes");
                 Ui.Pump(() => app.Last != null && !app.Busy);
                 Assert.Equal(Outcome.Failed, app.Last.Kind);
-                Ui.Pump(() => Ui.Get<string>(f, "_cmErr") != null && Ui.Get<bool>(f, "_rtFailed"));
-                foreach (var p in new[] { "wow", "news", "set" }) { Ui.Click(f, "nav_" + p); Ui.Draw(f).Dispose(); }
+                Ui.Pump(() => Ui.Get<bool>(f, "_rtFailed") && !Ui.Get<bool>(f, "_rtLoading"));
+                Ui.Draw(f).Dispose();
+                Assert.False(Ui.Get<bool>(f, "_rtLoading"));
+                Ui.Click(f, "nav_news");
+                Ui.Pump(() => Ui.Get<bool>(f, "_newsFailed") && !Ui.Get<bool>(f, "_newsLoading"));
+                Ui.Draw(f).Dispose();
+                Assert.False(Ui.Get<bool>(f, "_newsLoading"));
+                foreach (var p in new[] { "wow", "set" }) { Ui.Click(f, "nav_" + p); Ui.Draw(f).Dispose(); }
                 Ui.End(app);
             }));
         }

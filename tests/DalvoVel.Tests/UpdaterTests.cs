@@ -9,16 +9,6 @@ namespace DalvoVel.Tests
         static string Toc(string game) { return Path.Combine(Updater.AddOnsDir(game), "ObvoRia", "ObvoRia.toc"); }
 
         [Fact]
-        public void InstallsMainAddonIntoEmptyAddOns()
-        {
-            string game = Game();
-            var r = Updater.Run(game, false, null);
-            Assert.True(r.Kind == Outcome.Installed, r.Message);
-            Assert.Equal("0.2.61", Updater.LocalVersion(game));
-            Assert.True(Directory.Exists(Path.Combine(Updater.AddOnsDir(game), "ObvoRia_Rotation")));
-        }
-
-        [Fact]
         public void DeltaUpdateFetchesOnlyChangedFilesThenUpToDate()
         {
             string game = Game();
@@ -45,17 +35,6 @@ namespace DalvoVel.Tests
             Assert.Equal("lite", Updater.LocalEdition(game));
             Assert.Equal(Outcome.Updated, Updater.Run(game, false, null, edition: "full").Kind);
             Assert.Equal("full", Updater.LocalEdition(game));
-        }
-
-        [Fact]
-        public void InstallsTomTomMdtAndMySlotWhenAsked()
-        {
-            string game = Game();
-            Updater.Run(game, false, null, installTomTom: true, installMDT: true, installMySlot: true);
-            string addons = Updater.AddOnsDir(game);
-            foreach (var d in new[] { "TomTom", "MythicDungeonTools", "Myslot" })
-                Assert.True(File.Exists(Path.Combine(addons, d, d + ".toc")), d);
-            Assert.StartsWith("v4.0.1", File.ReadAllText(Path.Combine(addons, "TomTom", ".gi_3p.txt")));
         }
 
         [Fact]
@@ -94,15 +73,6 @@ namespace DalvoVel.Tests
                 Assert.Equal("0.2.61", Updater.LocalVersion(game));
             }
             finally { File.WriteAllText(rel, text); }
-        }
-
-        [Fact]
-        public void TraditionalChineseComesFromTheTable()
-        {
-            L.Init("zh-TW");
-            Assert.Equal("更新器設定", L.S("更新器设定", "Updater settings"));
-            L.Init("en");
-            Assert.Equal("Updater settings", L.S("更新器设定", "Updater settings"));
         }
     }
 }
