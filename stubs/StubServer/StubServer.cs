@@ -154,7 +154,7 @@ namespace DalvoVel.Stubs
                         if (Convert.ToString(Get(req, "channel")) == "kofi")
                         {
                             o["url"] = "https://ko-fi.com/s/" + o["order"];
-                            lock (_lock) o["code"] = Orders[(string)o["order"]]["code"] = "KF-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+                            o["code"] = "KF-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
                         }
                         Json(c, 200, o); return true;
                     }
