@@ -153,7 +153,7 @@ namespace DalvoVel {
       var targets = Targets(root, m);
       if (targets.Count == 0) return "";
       var log = new List<string>();
-      string zip = null;
+      string zip = null, file = Path.Combine(Path.GetTempPath(), "gi-forever-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".zip");
       try {
         foreach (var f in targets) {
           var addons = Path.Combine(f.Dir, "Interface", "AddOns");
@@ -168,12 +168,12 @@ namespace DalvoVel {
             if (localVer != "" && localVer != "?" && Ver.Compare(localVer, m.Version) >= 0) {
               Log.Write("无限版：" + f.Name + " 已是 " + localVer); continue;
             }
-            // The package is downloaded lazily and at most once, then shared by every client that
-            // needs it. The finally block deletes it even when an install throws.
+            // The package is downloaded lazily and, once it passes its checks, shared by every
+            // client that needs it. The finally block deletes it even when an install throws.
             if (zip == null) {
-              zip = Path.Combine(Path.GetTempPath(), "gi-forever-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".zip");
               progress(92, L.S("正在下载《无限》版插件 ", "Downloading ObvoRia Forever ") + m.Version + "…");
-              Download(m, zip);
+              Download(m, file);
+              zip = file;
             }
             InstallInto(f, addons, iface, zip, m);
             changed = true;
@@ -187,7 +187,7 @@ namespace DalvoVel {
           }
         }
       } finally {
-        if (zip != null) { try { File.Delete(zip); } catch { } }
+        try { File.Delete(file); } catch { }
       }
       // Distinct collapses the identical failure text when several clients fail, so it is reported
       // once.

@@ -150,8 +150,8 @@ namespace DalvoVel
                 }
                 catch (WebException we)
                 {
-                    var resp = we.Response as HttpWebResponse;
-                    int st = resp != null ? (int)resp.StatusCode : 0;
+                    int st;
+                    using (var resp = we.Response as HttpWebResponse) st = resp != null ? (int)resp.StatusCode : 0;
                     if (st >= 400 && st < 500 && st != 429) return st;
                 }
                 catch { }

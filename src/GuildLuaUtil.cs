@@ -76,7 +76,7 @@ namespace DalvoVel {
                     // Toc entries may use either slash. The match is on the bare name or a
                     // trailing path segment, so "core/GuildRecruit.lua" matches GuildRecruit.lua.
                     var t = line.Trim().Replace('/', '\\');
-                    if (t == name || t.EndsWith("\\" + name, StringComparison.OrdinalIgnoreCase)) return true;
+                    if (string.Equals(t, name, StringComparison.OrdinalIgnoreCase) || t.EndsWith("\\" + name, StringComparison.OrdinalIgnoreCase)) return true;
                 }
             } catch { }
             return false;

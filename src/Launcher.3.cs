@@ -27,8 +27,8 @@ namespace DalvoVel {
       // A 10 px white margin around the QR keeps a light quiet zone on the dark card, which helps
       // it scan.
       Fill(g, new RectangleF(qr.X-10, qr.Y-10, qr.Width+20, qr.Height+20), 12f, Color.White);
-      // Program.MpQr is drawn here without a null check, unlike the guild overlay.
-      g.DrawImage(Program.MpQr, qr);
+      // As in the guild overlay, a QR image that is not loaded leaves only the white frame.
+      if (Program.MpQr != null) g.DrawImage(Program.MpQr, qr);
       TxtBox(g, "微信扫一扫，手机上看 BiS / 低保 / 公会招募", F(14, false), CTxt, new RectangleF(card.X, card.Y + 336, card.Width, 24), StringAlignment.Center);
       TxtBox(g, "装备、天赋、副本数据和网站同一份", F(12, false), CFaint, new RectangleF(card.X, card.Y + 364, card.Width, 20), StringAlignment.Center);
       // This centres a 120-wide button, so X = card.X + (380 - 120) / 2 = card.X + 130. It sits 64

@@ -29,7 +29,7 @@ namespace DalvoVel
             }
             float tx = ir.Right + 14;
             float chipR = r.Right - 70;
-            using (Font ft = F(15, true)) using (Font fs = F(12, false)) using (Font fc = F(11, true))
+            using (Font ft = F(15, true)) using (Font fs = F(12, false)) using (Font fc = F(11, true)) using (Font fl = F(12, true))
             {
                 float hT = ft.GetHeight(g), hS = fs.GetHeight(g);
                 float ty = r.Y + (r.Height - hT - 4 - hS) / 2f;
@@ -46,11 +46,11 @@ namespace DalvoVel
                 {
                     // With a link present, the subtitle is shortened to leave room for the link
                     // text plus an 8-unit gap.
-                    float lw = WdBox(g, linkTxt, F(12, true)) + 2, sw2 = Math.Min(WdBox(g, sub, fs), sMax - lw - 8);
+                    float lw = WdBox(g, linkTxt, fl) + 2, sw2 = Math.Min(WdBox(g, sub, fs), sMax - lw - 8);
                     TxtBox(g, sub, fs, CFaint, new RectangleF(tx, sy, sw2 + 2, hS + 2), StringAlignment.Near);
                     RectangleF lr2 = new RectangleF(tx + sw2 + 6, sy, lw, hS + 2);
                     Hit(linkId, lr2);
-                    TxtBox(g, linkTxt, F(12, true), Hov(linkId) ? Color.White : CGold, lr2, StringAlignment.Near);
+                    TxtBox(g, linkTxt, fl, Hov(linkId) ? Color.White : CGold, lr2, StringAlignment.Near);
                 }
                 else TxtBox(g, sub, fs, CFaint, new RectangleF(tx, sy, sMax, hS + 2), StringAlignment.Near);
                 // 开关
@@ -86,8 +86,8 @@ namespace DalvoVel
             RectangleF card = new RectangleF(x, y, w, h);
             Fill(g, card, 12, Hov(id) ? CCardHi : CCard);
 
-            Txt(g, title, F(15, true), CTxt, card.X + 20, card.Y + 14 + extra);
-            Txt(g, sub, F(12, false), CFaint, card.X + 20, card.Y + 40 + extra);
+            using (Font ft = F(15, true)) Txt(g, title, ft, CTxt, card.X + 20, card.Y + 14 + extra);
+            using (Font fs = F(12, false)) Txt(g, sub, fs, CFaint, card.X + 20, card.Y + 40 + extra);
 
             RectangleF sw = new RectangleF(card.Right - 70, card.Y + (h - 24) / 2f, 46, 24);
             Fill(g, sw, 12, on ? CGold : Color.FromArgb(58, 62, 72));
@@ -355,7 +355,9 @@ namespace DalvoVel
                 // FlavorText names any non-Retail installs that were found. This is used to
                 // explain why no Retail folder was accepted.
                 string ffl = fd.FlavorText();
-                BeginInvoke(new Action(() =>
+                // BeginInvoke throws once the window's handle is gone (closed meanwhile): nobody
+                // waits for the result then.
+                try { BeginInvoke(new Action(() =>
                 {
                     _searching = false;
                     _busy = false;
@@ -375,7 +377,7 @@ namespace DalvoVel
                     _page = "wow";
                     _app.CheckNow(true);
                     if (found.Count > 1) Log.Write("找到多个魔兽目录，用了 " + found[0]);
-                }));
+                })); } catch { }
             });
         }
 

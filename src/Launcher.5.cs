@@ -218,7 +218,7 @@ namespace DalvoVel
                 object counts = CommunityData.Obj(sec, "counts");
                 // When the section has no total field, the count falls back to the items sent.
                 // This total only decides whether the "click a guild" hint appears.
-                float cardBottom = c.Bottom - 34; int total = sec != null ? (int)CommunityData.N(sec, "total") : items.Count;
+                float cardBottom = c.Bottom - 34; int total = CommunityData.S(sec, "total") != "" ? (int)CommunityData.N(sec, "total") : items.Count;
                 foreach (string gm in new[] { "retail", "forever" })
                 {
                     string name = gm == "retail" ? L.S("正式服", "Retail") : L.S("无限服", "Forever");

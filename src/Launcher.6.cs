@@ -65,7 +65,7 @@ namespace DalvoVel
             if (L.En) { TipEvent("web_redirect", null); OpenSite("/wow/en/supporters", "upd_tip"); return; }
             // Each opening starts at the form step, with no stale error, QR code or order from an
             // earlier attempt.
-            _tipStep = 1; _tipErr = null; _tipQr = null; _tipOrder = null;
+            _tipStep = 1; _tipErr = null; if (_tipQr != null) _tipQr.Dispose(); _tipQr = null; _tipOrder = null;
             _tipChars = Wtf.AllChars(_root);
             // The first local character is preselected only when no name has been chosen yet, so a
             // name typed earlier survives a reopen.
@@ -319,7 +319,7 @@ namespace DalvoVel
             // if the box is edited afterwards.
             _tipName = name; _tipPaidName = name;
             string msg = _tbMsg.Text.Trim();
-            _tipErr = null; _tipStep = 2; _tipQr = null;
+            _tipErr = null; _tipStep = 2; if (_tipQr != null) _tipQr.Dispose(); _tipQr = null;
             // The percentage is snapshotted before paying, so the thank-you page can show the
             // before → after change.
             _tipGoalBefore = _cm != null ? Math.Round(CommunityData.N(CommunityData.Obj(_cm.Raw, "goal"), "pct")) : -1;
@@ -345,14 +345,15 @@ namespace DalvoVel
                     }
                     catch (WebException we)
                     {
-                        var resp = we.Response as HttpWebResponse;
+                        using (var resp = we.Response as HttpWebResponse)
                         err = resp != null ? "服务器返回 " + (int)resp.StatusCode : we.Message;
                         Log.Write("打赏下单失败 " + h + ": " + err);
                     }
                     catch (Exception e) { err = e.Message; Log.Write("打赏下单失败 " + h + ": " + e.Message); }
                 }
-                // Results are marshalled back to the UI thread before any dialog state is touched.
-                BeginInvoke(new Action(() =>
+                // Results are marshalled back to the UI thread before any dialog state is touched;
+                // once the window's handle is gone, BeginInvoke throws and the result is dropped.
+                try { BeginInvoke(new Action(() =>
                 {
                     if (_tipStep != 2) return;   // 弹窗已经不在等这张单了：下单结果直接丢掉
                     // A missing QR code with no exception is still a failure and leads to the
@@ -362,7 +363,7 @@ namespace DalvoVel
                     TipEvent("qr_ready", new Dictionary<string, object> { { "o", order ?? "" } });
                     StartPoll();
                     Invalidate();
-                }));
+                })); } catch { }
             });
         }
 
@@ -393,7 +394,7 @@ namespace DalvoVel
                         if (state == "paid")
                         {
                             // 到账了 —— 不管弹窗开着还是已经点关了，都切到感谢页并停止查单
-                            BeginInvoke(new Action(() =>
+                            try { BeginInvoke(new Action(() =>
                             {
                                 // The result is discarded if a newer order has replaced this one,
                                 // or if the dialog has moved to another step.
@@ -406,7 +407,7 @@ namespace DalvoVel
                                 TipCta.Paid();
                                 EnsureCommunity(true, true);
                                 Invalidate();
-                            }));
+                            })); } catch { }
                         }
                     });
                 };

@@ -217,6 +217,7 @@ namespace DalvoVel
                 var infos = perInfo[i];
                 if (infos.Count != 1 || infos[0].Value.State != OK) continue;
                 string pid = infos[0].Key.Pid;
+                if (pid == "") continue;   // 没有 pid 的认领互不相干，不凭空归成一个人
                 int prev;
                 if (!pidDone.TryGetValue(pid, out prev)) { pidDone[pid] = i; continue; }
                 if (members[i].Lv < members[prev].Lv) continue;

@@ -233,8 +233,8 @@ namespace DalvoVel
             {
                 byte[] png = wc.DownloadData(host + "/api/wow/pay/qr.png?u="
                                               + Uri.EscapeDataString(codeUrl));
-                using (var ms = new MemoryStream(png))
-                    return new System.Drawing.Bitmap(System.Drawing.Image.FromStream(ms)); // copy: ms disposes
+                using (var ms = new MemoryStream(png)) using (var im = System.Drawing.Image.FromStream(ms))
+                    return new System.Drawing.Bitmap(im); // copy: ms disposes
             }
         }
 
@@ -414,7 +414,7 @@ namespace DalvoVel
             // Seven is the length of "base64,", so decoding starts right after the marker. Invalid
             // base64 throws.
             byte[] png = Convert.FromBase64String(dataUrl.Substring(i + 7));
-            using (var ms = new MemoryStream(png)) return new System.Drawing.Bitmap(System.Drawing.Image.FromStream(ms));
+            using (var ms = new MemoryStream(png)) using (var im = System.Drawing.Image.FromStream(ms)) return new System.Drawing.Bitmap(im);
         }
 
         // class key → "鲜血 · 死亡骑士" 这种显示名。静态表，不依赖拿到的列表。

@@ -163,7 +163,7 @@ namespace DalvoVel {
       var targets = Targets(root, m);
       if (targets.Count == 0) return "";
       List<string> done = new List<string>();
-      string zipPath = null;   // 所有客户端共用这一份已校验下载的 zip
+      string zipPath = null, file = Path.Combine(Path.GetTempPath(), "gi-titan-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".zip");   // 所有客户端共用这一份已校验下载的 zip
       try {
         foreach (var f in targets) {
           string addonsDir = Path.Combine(f.Dir, "Interface", "AddOns");
@@ -174,13 +174,13 @@ namespace DalvoVel {
             // The install is skipped when the client already has the manifest version or newer.
             // When the version is "?" (unreadable) the install goes ahead.
             if (cur != "" && cur != "?" && Ver.Compare(cur, m.Version) >= 0) { Log.Write("时光服版：" + f.Name + " 已是 " + cur); continue; }
-            // The package is downloaded lazily, at most once, and only when some client needs it.
-            // If the download throws, zipPath stays set, so each later client retries InstallInto
-            // on the same path and fails too.
+            // The package is downloaded lazily, and only when some client needs it. zipPath is set
+            // only once the download passes its checks, so after a failed download each later
+            // client downloads again.
             if (zipPath == null) {
-              zipPath = Path.Combine(Path.GetTempPath(), "gi-titan-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".zip");
               progress(94, L.S("正在下载时光服版插件 ", "Downloading ObvoRia Titan ") + m.Version + "…");
-              Download(m, zipPath);
+              Download(m, file);
+              zipPath = file;
             }
             InstallInto(addonsDir, iface, zipPath, m);
             changed = true;
@@ -195,7 +195,7 @@ namespace DalvoVel {
         }
       } finally {
         // The shared zip is deleted after all clients are done, whether they succeeded or not.
-        if (zipPath != null) { try { File.Delete(zipPath); } catch { } }
+        try { File.Delete(file); } catch { }
       }
       // Distinct collapses identical messages from several clients, for example repeated failure
       // lines, into one.

@@ -175,7 +175,7 @@ namespace DalvoVel
                 }
                 catch (WebException we)
                 {
-                    var hr = we.Response as HttpWebResponse;
+                    using (var hr = we.Response as HttpWebResponse)
                     if (hr != null)
                     {
                         last = (int)hr.StatusCode;

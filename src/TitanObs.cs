@@ -256,7 +256,7 @@ namespace DalvoVel
                 }
                 catch (WebException wex)
                 {
-                    var hr = wex.Response as HttpWebResponse;
+                    using (var hr = wex.Response as HttpWebResponse)
                     if (hr != null)
                     {
                         last = (int)hr.StatusCode;

@@ -460,7 +460,7 @@ namespace DalvoVel {
                 Board.SyncForever(root, fm, manual);
                 Guides.SyncForever(root, fm, manual);
                 // The kind is Failed when ok is set, Updated when only g is set, and Ok otherwise.
-                Result r = new Result { Kind = ok ? Outcome.Failed : (g ? Outcome.Updated : Outcome.Ok), Rel = rel,
+                Result r = new Result { Kind = ok ? Outcome.Failed : (g ? Outcome.Updated : Outcome.Ok), Rel = rel, Latest = rel.Version,
                     Message = fr != "" ? fr : L.S("《无限》版插件已是最新 ", "ObvoRia Forever is up to date: ") + fm.Version };
                 if (_cfg.InstallGuild && rel.Guild != null) GuildStep(null, root, rel.Guild, r, prog);
                 return r;

@@ -55,7 +55,7 @@ namespace DalvoVel
 
         public static bool GameRunning()
         {
-            try { return Process.GetProcessesByName("Wow").Length > 0; } catch { return false; }
+            try { var ps = Process.GetProcessesByName("Wow"); foreach (var p in ps) p.Dispose(); return ps.Length > 0; } catch { return false; }
         }
 
         // 主流程（后台线程调用）。installTomTom=true 时一并装/更 TomTom
@@ -107,6 +107,7 @@ namespace DalvoVel
                     res.Message = res.Local == ""
                         ? L.S("还没选择安装 ObvoRia：在下面「我的插件」里打开才会安装", "ObvoRia is not selected - turn it on under My addons to install")
                         : L.S("ObvoRia 的自动更新已关闭（在「我的插件」里关的，已装的保留）", "ObvoRia auto-update is off (My addons) - the installed copy is kept");
+                    InstallOptionalAddons(root, progress, res, installTomTom, installMDT, installMySlot);
                     return res;
                 }
 
@@ -427,7 +428,7 @@ namespace DalvoVel
                             {
                                 Match m = Regex.Match(resp.Headers["Content-Range"] ?? "", @"bytes\s+(\d+)-\d+/(\d+)");
                                 if (!m.Success || Convert.ToInt64(m.Groups[1].Value) != done)
-                                { resume = false; throw new IOException("Content-Range 对不上，重下"); }
+                                { resume = false; TryDelete(zip); throw new IOException("Content-Range 对不上，重下"); }
                                 total = Convert.ToInt64(m.Groups[2].Value);
                                 Log.Write("续传 " + host + "：从 " + (done / 1024) + " KB 接着下（第 " + attempt + " 次）");
                             }
@@ -459,8 +460,8 @@ namespace DalvoVel
                         Log.Write("下载失败 " + host + "（第 " + attempt + "/" + DlTriesPerHost + " 次，已有 " + (now / 1024) + " KB）: " + ex.Message);
                         if (ex.Message.Contains(L.S("太小", "too small"))) break;      // 不是安装包，换节点也一样
                         var wex = ex as WebException;
-                        var hr = wex != null ? wex.Response as HttpWebResponse : null;
                         // 416=没事可补（节点替过文件），废了重下；其它 4xx=这个节点上不存在，换节点
+                        using (var hr = wex != null ? wex.Response as HttpWebResponse : null)
                         if (hr != null && hr.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                         { TryDelete(zip); }
                         else if (hr != null && (int)hr.StatusCode >= 400 && (int)hr.StatusCode < 500) { break; }

@@ -126,7 +126,7 @@ namespace DalvoVel {
             foreach (var name in new[] { "Wow", "WowB", "WowT" }) {
                 try {
                     foreach (var proc in Process.GetProcessesByName(name)) {
-                        try { outList.Add(Path.GetDirectoryName(proc.MainModule.FileName)); } catch { }
+                        try { outList.Add(Path.GetDirectoryName(proc.MainModule.FileName)); } catch { } finally { proc.Dispose(); }
                     }
                 } catch { }
             }

@@ -79,8 +79,8 @@ namespace DalvoVel {
                         return false;   // 没变 → 不用下载清单
                     }
                 } catch (WebException we) {
-                    var resp = we.Response as HttpWebResponse;
                     // Only a 304 ends the loop. Other errors move on to the next host.
+                    using (var resp = we.Response as HttpWebResponse)
                     if (resp != null && resp.StatusCode == HttpStatusCode.NotModified) return false;
                 } catch { }
             }

@@ -42,6 +42,25 @@ namespace DalvoVel.Tests
         }
 
         [Fact]
+        public void APackageThatFailsItsChecksumReachesNoForeverOrTitanClient()
+        {
+            string game = Game(); var rel = Rel(); bool changed, failed;
+            foreach (var copy in new[] { "_forever2_", "_classic_titan2_" })   // a second client of each
+            {
+                Directory.CreateDirectory(Path.Combine(game, copy, "Interface", "AddOns"));
+                File.WriteAllText(Path.Combine(game, copy, "Wow.exe"), "");
+            }
+            rel.Forever.Dirs.Add("_forever2_"); rel.Titan.Dirs.Add("_classic_titan2_");
+            rel.Forever.Sha256 = rel.Titan.Sha256 = new string('0', 64);
+            ForeverAddon.Run(game, rel.Forever, null, out changed, out failed);
+            Assert.True(failed && !changed);
+            Assert.Equal("", ForeverAddon.InstalledVersion(game, rel.Forever));
+            TitanAddon.Run(game, rel.Titan, null, out changed, out failed);
+            Assert.True(failed && !changed);
+            Assert.Equal("", TitanAddon.InstalledVersion(game, rel.Titan));
+        }
+
+        [Fact]
         public void TitanUploadsLedgerAndBuilds()
         {
             string game = Game(); var tm = Rel().Titan; bool changed, failed;

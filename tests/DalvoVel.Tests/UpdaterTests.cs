@@ -55,7 +55,10 @@ namespace DalvoVel.Tests
             string game = Game();
             Directory.CreateDirectory(Path.Combine(Updater.AddOnsDir(game), "ObvoRia", ".git"));
             Assert.Equal(Outcome.SkippedDev, Updater.Run(game, false, null).Kind);
-            Assert.Equal(Outcome.NotChosen, Updater.Run(Game(), false, null, installGear: false).Kind);
+            string off = Game();
+            Assert.Equal(Outcome.NotChosen, Updater.Run(off, false, null, installTomTom: true, installGear: false).Kind);
+            Assert.Equal("", Updater.LocalVersion(off));
+            Assert.True(File.Exists(Path.Combine(Updater.AddOnsDir(off), "TomTom", "TomTom.toc")));   // the extras are still looked after
         }
 
         [Fact]
