@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -104,7 +105,7 @@ namespace DalvoVel
                 dirs.RemoveAll(dir => !Writable(dir, toc));
                 // Windows paths are case-insensitive, so duplicates differing only in case would
                 // otherwise be written twice.
-                dirs = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Distinct(dirs, StringComparer.OrdinalIgnoreCase));   // 大小写折叠去重
+                dirs = dirs.Distinct(StringComparer.OrdinalIgnoreCase).ToList();   // 大小写折叠去重
                 if (dirs.Count == 0) return;
                 // Checked before the throttle, because it decides whether the short or the long
                 // gap applies.
@@ -176,7 +177,7 @@ namespace DalvoVel
         public static string Body(string lua)
         {
             var lines = lua.Replace("\r", "").Split('\n');
-            return string.Join("\n", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(lines, l => !l.TrimStart().StartsWith("updated"))));
+            return string.Join("\n", lines.Where(l => !l.TrimStart().StartsWith("updated")).ToArray());
         }
 
         public static string Q(object o, int max)
@@ -291,7 +292,7 @@ namespace DalvoVel
             if (e.ContainsKey("power")) b.Append(", power = ").Append(Math.Max(0, Int(Get(e, "power"))));
             if (e.ContainsKey("power_n")) b.Append(", powerN = ").Append(Math.Max(0, Int(Get(e, "power_n"))));
             // Only the first three backer objects are kept, each rendered without a count.
-            var backers = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Take(List(e, "backers"), MaxBackers), p => Who(p, false)));
+            var backers = List(e, "backers").Take(MaxBackers).Select(p => Who(p, false)).ToList();
             if (backers.Count > 0) b.Append(", backers = { ").Append(string.Join(", ", backers)).Append(" }");
             if (e.ContainsKey("votes")) b.Append(", votes = ").Append(Math.Max(0, Int(Get(e, "votes"))));
             if (e.ContainsKey("pos")) b.Append(", pos = ").Append(Math.Max(0, Int(Get(e, "pos"))));
@@ -325,7 +326,7 @@ namespace DalvoVel
             {
                 sb.Append("  ").Append(s).Append(" = {\n");
                 // At most 30 items per state, in feed order.
-                foreach (var e in System.Linq.Enumerable.Take(List(d, s), MaxItems)) sb.Append(Item(e));
+                foreach (var e in List(d, s).Take(MaxItems)) sb.Append(Item(e));
                 sb.Append("  },\n");
             }
             var ev = Get(d, "everyone") as Dictionary<string, object>;    // 全端项目
@@ -333,12 +334,12 @@ namespace DalvoVel
             foreach (string s in new[] { "doing", "todo", "next" })
             {
                 sb.Append("   ").Append(s).Append(" = {\n");
-                foreach (var e in System.Linq.Enumerable.Take(List(ev, s), MaxEveryone)) sb.Append(Item(e));
+                foreach (var e in List(ev, s).Take(MaxEveryone)) sb.Append(Item(e));
                 sb.Append("   },\n");
             }
             sb.Append("  },\n");
             sb.Append("  people = {\n");
-            foreach (var p in System.Linq.Enumerable.Take(List(d, "people"), MaxPeople))
+            foreach (var p in List(d, "people").Take(MaxPeople))
             {
                 string pt = (Convert.ToString(Get(p, "title")) ?? "").Trim().ToLowerInvariant();   // 档位对不上就留空
                 // An unknown title tier is written as an empty string.
@@ -350,7 +351,7 @@ namespace DalvoVel
             sb.Append("  tops = {\n");
             foreach (string t in new[] { "tip", "feat", "bug" })
             {
-                var rows = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Take(List(tops, t), MaxTops), rw => Who(rw, t != "tip")));
+                var rows = List(tops, t).Take(MaxTops).Select(rw => Who(rw, t != "tip")).ToList();
                 // An empty tops list is written as {} with no inner spaces.
                 sb.Append("    ").Append(t).Append(" = {").Append(rows.Count > 0 ? " " + string.Join(", ", rows) + " " : "").Append("},\n");
             }

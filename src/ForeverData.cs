@@ -136,7 +136,7 @@ namespace DalvoVel
                 try
                 {
                     var req = (HttpWebRequest)WebRequest.Create(host + "/api/wow/forever/obs");
-                    req.Method = "POST"; req.ContentType = "application/json"; req.UserAgent = "DalvoVel/0.2.63";
+                    req.Method = "POST"; req.ContentType = "application/json"; req.UserAgent = "DalvoVel/" + AppInfo.Version;
                     req.Timeout = 30000; req.ReadWriteTimeout = 30000;
                     req.Headers["X-GI-Identity"] = "updater:" + TitanGPrice.Uid;
                     using (var s = req.GetRequestStream()) s.Write(data, 0, data.Length);

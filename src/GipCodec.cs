@@ -85,7 +85,7 @@ namespace DalvoVel {
             double? d = ToNum(v);
             // Adding 0.5 before flooring rounds to the nearest gold. Example: 99.5 gives 100, and
             // -0.4 gives 0, not null.
-            return d == null ? null : UInt(d.Value + 0.5, 1e7);
+            return d == null ? null : UInt(d.Value + 0.5, MaxGold);
         }
 
         // ---- 序列化 ----
@@ -283,7 +283,7 @@ namespace DalvoVel {
             // Payees is capped at 200 and wage at 1e7. A value that is missing, negative or too
             // large becomes 0.
             raid.Payees = bx != null ? UInt(bx.Get("jine4"), 200) ?? 0 : 0;
-            raid.Wage = bx != null ? UInt(bx.Get("jine5"), 1e7) ?? 0 : 0;
+            raid.Wage = bx != null ? UInt(bx.Get("jine5"), MaxGold) ?? 0 : 0;
             return raid;
         }
         static string LuaToString(object o) {
@@ -353,7 +353,7 @@ namespace DalvoVel {
         static string Nm(string s) {
             // Commas are removed as well, because M lines join names with commas. Removing before
             // cutting keeps the 24-character limit on the final text.
-            s = Txt(Regex.Replace(s ?? "", @"[|,\r\n]", " "), 24); return s;
+            return Txt(Regex.Replace(s ?? "", @"[|,\r\n]", " "), 24);
         }
         static string Txt(string s, int n) {
             s = Regex.Replace(s ?? "", @"[|\r\n]", " ");
@@ -455,7 +455,7 @@ namespace DalvoVel {
                 foreach (var row in new List<object>(stamp.Named.Values.Concat(stamp.List)))
                     if (row is LuaLit.Table row2)
                         foreach (string k in new List<string>(row2.Named.Keys))
-                            if (!(row2.Named[k] is LuaLit.Table t) || (ToNum(t.Get("t")) ?? 0) < nowUnix - 120 * 86400L)
+                            if (!(row2.Named[k] is LuaLit.Table t) || (ToNum(t.Get("t")) ?? 0) < nowUnix - StampDays * 86400L)
                                 row2.Named.Remove(k);
 
             // The cutoff is a yyMMdd string in UTC+8. With days = 7 it is the date six days before
@@ -616,9 +616,9 @@ namespace DalvoVel {
             double t1 = OrZero(s.Get("t1"));
             return t1 > 0 && now - t1 >= LiveGap;
         }
-        static GipCodec.Raid LiveRaid(LuaLit.Table s, string fb) {
+        static Raid LiveRaid(LuaLit.Table s, string fb) {
             double t0 = OrZero(s.Get("t0"));
-            var r = new GipCodec.Raid {
+            var r = new Raid {
                 Fb = fb, Live = true,
                 T0 = Rnd(t0), Dt = Local((long)Math.Floor(t0)).ToString("yyMMddHHmmss", CultureInfo.InvariantCulture),
             };
@@ -629,7 +629,7 @@ namespace DalvoVel {
                 object k = Field(x, "i"); string id = Key(k);
                 int c; seen.TryGetValue(id, out c); seen[id] = ++c;
                 if (c > 20) continue; // MaxItemDedup
-                r.Items.Add(new GipCodec.Sale { B = 0, Diff = commonDiff, ItemId = Rnd(k), Occ = c, Gold = Rnd(Field(x, "g")), Flags = "c" });
+                r.Items.Add(new Sale { B = 0, Diff = commonDiff, ItemId = Rnd(k), Occ = c, Gold = Rnd(Field(x, "g")), Flags = "c" });
             }
             string f = s.Get("f") as string;
             bool known = f == "A" || f == "H";
@@ -641,7 +641,7 @@ namespace DalvoVel {
             object rn = s.Get("rname"); r.RealmName = realm > 0 && Truthy(rn) ? LuaLit.Fix(LuaToString(rn)) : "";
             r.Inst = Rnd(s.Get("inst")); r.Lock = Rnd(s.Get("lock"));
             r.Payees = Rnd(Math.Min(ToNum(s.Get("payees")) ?? 0, 200));
-            r.Wage = Rnd(Math.Min(ToNum(s.Get("wage")) ?? 0, 10000000));
+            r.Wage = Rnd(Math.Min(ToNum(s.Get("wage")) ?? 0, MaxGold));
             return r;
         }
         /// <summary>会话成交物品的键集合。</summary>
@@ -651,7 +651,7 @@ namespace DalvoVel {
             return set;
         }
         class Bill { public string Fb; public double Inst, Lock, T0; public double? T1; public HashSet<string> Ids; public string Day; public Raid Raid; }
-        static bool Matches(LuaLit.Table s, string sfb, GipCodec.Bill o) {
+        static bool Matches(LuaLit.Table s, string sfb, Bill o) {
             if (o == null || o.Fb != sfb) return false;
             object inst = s.Get("inst");
             double sLock = ToNum(s.Get("lock")) ?? 0, oLock = o.Lock;
@@ -679,7 +679,7 @@ namespace DalvoVel {
             for (int d = -1; d <= 3; d++) if (Ymd(t0 + d * 86400) == o.Day) return true;
             return false;
         }
-        static double Throw() { throw new GipCodec.LuaErr("arith"); }
+        static double Throw() { throw new LuaErr("arith"); }
 
         /// <summary>一条日志 raid 的物品键集合，与直播场次用同一种 Key 归一。</summary>
         static HashSet<string> RecIds(LuaLit.Table rec) {
@@ -762,7 +762,7 @@ namespace DalvoVel {
                 long realmId = (long)rn;
                 if (!seen.Add(realmId + "-" + name)) continue;
                 string rname = s.Get("rname") as string;
-                outL.Add(new GipCodec.Char { RealmId = realmId, Realm = rname == null ? "" : LuaLit.Fix(rname), Name = name });
+                outL.Add(new Char { RealmId = realmId, Realm = rname == null ? "" : LuaLit.Fix(rname), Name = name });
             }
             outL.Sort((a, b) => { int c = a.RealmId.CompareTo(b.RealmId); return c != 0 ? c : OrdinalUtf8(a.Name, b.Name); });
             if (outL.Count > MaxChars) outL.RemoveRange(MaxChars, outL.Count - MaxChars);
@@ -774,7 +774,7 @@ namespace DalvoVel {
             return LiveChars(giData == null ? null : giData.Get("gprice") as LuaLit.Table);
         }
 
-        static void MergeLive(LuaLit.Table gp, LuaLit.Table data, List<GipCodec.Raid> raids, long now, int days) {
+        static void MergeLive(LuaLit.Table gp, LuaLit.Table data, List<Raid> raids, long now, int days) {
             LuaLit.Table live = gp == null ? null : gp.Get("live") as LuaLit.Table;
             LuaLit.Table sessions = live == null ? null : live.Get("sessions") as LuaLit.Table;
             if (sessions == null) return;
@@ -799,7 +799,7 @@ namespace DalvoVel {
                     if (bills == null) bills = BillSpans(data, gp, s.Get("inst"));
                     Bill mb = null;
                     // 先比已收的日志 raid，再比全部日志记录。
-                    foreach (GipCodec.Raid r in raids) { if (r.Live) continue;
+                    foreach (Raid r in raids) { if (r.Live) continue;
                         Bill b = BillOf(r);
                         if (Matches(s, sfb, b)) { mb = b; break; } }
                     if (mb == null) foreach (Bill b in bills) if (Matches(s, sfb, b)) { mb = b; break; }
@@ -814,7 +814,7 @@ namespace DalvoVel {
                     // trim treat them the same as log raids.
                     raids.Add(LiveRaid(s, sfb));
                 }
-            } catch (GipCodec.LuaErr) { /* 数据异常：放弃剩余会话 */ }
+            } catch (LuaErr) { /* 数据异常：放弃剩余会话 */ }
         }
     }
 }

@@ -170,7 +170,7 @@ namespace DalvoVel
         static IEnumerable<Dictionary<string, object>> Items(Dictionary<string, object> d, string key)
         {
             object o; if (!d.TryGetValue(key, out o)) return new Dictionary<string, object>[0];
-            return Json.AsArrayImpl(o).OfType<Dictionary<string, object>>();
+            return Json.AsArray(o).OfType<Dictionary<string, object>>();
         }
 
         static string S(Dictionary<string, object> d, string k) { object o; return d != null && d.TryGetValue(k, out o) && o != null ? Convert.ToString(o) : ""; }

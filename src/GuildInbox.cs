@@ -86,13 +86,13 @@ namespace DalvoVel {
                 // Completeness is kept within 0 to 100, so 130 is written as 100.
                 stats["pct"] = Math.Min(100, N(comp, "pct"));
                 var miss = new List<object>();
-                var mm = Json.AsArrayImpl(GuildLuaUtil.Get(comp, "missing"));
+                var mm = Json.AsArray(GuildLuaUtil.Get(comp, "missing"));
                 foreach (var m in mm) { var cn = GuildLuaUtil.Q(GuildLuaUtil.Get(GuildLuaUtil.D(m), "cn"), 12); if (cn != "" && miss.Count < 10) miss.Add(cn); }
                 stats["missing"] = miss;
             }
             rec["stats"] = stats;
             var inbox = new List<object>();
-            var pend = Json.AsArrayImpl(GuildLuaUtil.Get(j, "pending"));
+            var pend = Json.AsArray(GuildLuaUtil.Get(j, "pending"));
             foreach (var o in pend) {
                 var r = GuildLuaUtil.D(o); if (r == null) continue;
                 // The cap counts only accepted items, so skipped rows do not use up the 30 slots.
@@ -132,7 +132,7 @@ namespace DalvoVel {
             }
             rec["inbox"] = inbox;
             var installed = new List<object>();
-            foreach (var o in Json.AsArrayImpl(GuildLuaUtil.Get(j, "installed"))) {
+            foreach (var o in Json.AsArray(GuildLuaUtil.Get(j, "installed"))) {
                 var token = GuildLuaUtil.Q(o, 32);
                 // Past the 1000 limit the loop keeps running but adds nothing.
                 if (token == "" || installed.Count >= MaxInstalled) continue;

@@ -103,7 +103,7 @@ namespace DalvoVel {
                 return false;
             }
             var guilds = new List<Dictionary<string, object>>();
-            foreach (var o in Json.AsArrayImpl(arr)) {
+            foreach (var o in Json.AsArray(arr)) {
                 var g = GuildLuaUtil.D(o); if (g == null) continue;
                 if (GuildLuaUtil.True(GuildLuaUtil.Get(g, "hidden"))) continue; // 自报隐藏不进列表
                 var gg = GuildLuaUtil.Q(GuildLuaUtil.Get(g, "game"), 12);
@@ -133,7 +133,7 @@ namespace DalvoVel {
             var wcl = GuildLuaUtil.D(GuildLuaUtil.Get(g, "wcl"));
             var rank = GuildLuaUtil.D(GuildLuaUtil.Get(wcl, "rank"));
             var needs = new List<string>();
-            foreach (var n in Json.AsArrayImpl(GuildLuaUtil.Get(g, "need"))) {
+            foreach (var n in Json.AsArray(GuildLuaUtil.Get(g, "need"))) {
                 var s = GuildLuaUtil.Q(n, 12);
                 // At most 8 non-empty class names are kept. Extra or empty entries are skipped,
                 // not truncated.
@@ -151,7 +151,7 @@ namespace DalvoVel {
             var realmField = rgGame == "forever" ? GuildLuaUtil.Q(GuildLuaUtil.Get(g, "realm"), 12) : "";
             var sched = GuildLuaUtil.D(GuildLuaUtil.Get(g, "schedule"));
             var days = "";
-            foreach (var d in Json.AsArrayImpl(GuildLuaUtil.Get(sched, "days"))) {
+            foreach (var d in Json.AsArray(GuildLuaUtil.Get(sched, "days"))) {
                 var n = (int)GuildLuaUtil.Num(d);
                 // Only days 1 to 7 are kept, each once, in the order received. For example,
                 // [5,6,6,9,1] becomes "561".

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -110,7 +111,7 @@ namespace DalvoVel
             // compares equal. Any line whose trimmed text begins with "updated" is dropped, not
             // only the header field.
             var lines = lua.Replace("\r", "").Split('\n');
-            return string.Join("\n", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(lines, l => !l.TrimStart().StartsWith("updated"))));
+            return string.Join("\n", lines.Where(l => !l.TrimStart().StartsWith("updated")).ToArray());
         }
 
         static string Q(object o)
@@ -150,7 +151,7 @@ namespace DalvoVel
             sb.Append("  specs = {\n");
             // Spec keys are sorted numerically, so the output is stable regardless of feed order
             // and the unchanged-content check holds.
-            var keys = System.Linq.Enumerable.OrderBy(specs, x => Int(x.Key));
+            var keys = specs.OrderBy(x => Int(x.Key));
             foreach (var kv in keys)
             {
                 int sid = Int(kv.Key);

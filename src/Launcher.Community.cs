@@ -565,7 +565,7 @@ namespace DalvoVel
             if (m == null || !m.TryGetValue(k, out v) || v == null) return r;
             // Elements that are not objects are dropped silently. A missing key gives an empty
             // list, not null.
-            foreach (var it in Json.AsArrayImpl(v)) { var x = it as Dictionary<string, object>; if (x != null) r.Add(x); }
+            foreach (var it in Json.AsArray(v)) { var x = it as Dictionary<string, object>; if (x != null) r.Add(x); }
             return r;
         }
         public static object Obj(object d, string k)

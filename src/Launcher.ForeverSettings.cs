@@ -267,7 +267,7 @@ namespace DalvoVel {
       RectangleF ab = new RectangleF(x, yy, w, 50);
       Fill(g, ab, 12f, CCard);
       Txt(g, L.S("关于", "About"), F(15, true), CTxt, ab.X + 20, ab.Y + 4);
-      Txt(g, L.S("ObvoRia 更新器 v", "ObvoRia Updater v") + "0.2.63" + L.S("  ·  出问题时把日志发给我们", "  ·  if something goes wrong, send us the log"), F(12, false), CFaint, ab.X + 20, ab.Y + 28);
+      Txt(g, L.S("ObvoRia 更新器 v", "ObvoRia Updater v") + AppInfo.Version + L.S("  ·  出问题时把日志发给我们", "  ·  if something goes wrong, send us the log"), F(12, false), CFaint, ab.X + 20, ab.Y + 28);
       RectangleF lg = new RectangleF(ab.Right - 230, ab.Y + 10, 100, 30);
       RectangleF st = new RectangleF(ab.Right - 120, ab.Y + 10, 100, 30);
       Fill(g, lg, 8f, Hov("log") ? CCardHi : Color.FromArgb(38, 42, 52));

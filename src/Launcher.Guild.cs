@@ -87,10 +87,8 @@ namespace DalvoVel
                     Txt(g, L.S("公会出货 · 近 30 天", "Guild loot · 30 days"), F(15, true), CTxt, lr.X + 16, lr.Y + 8);
                     // Shows the four members with the highest counts as "name count", separated by
                     // spaces.
-                    string top = string.Join("  ", System.Linq.Enumerable.ToArray(
-                        System.Linq.Enumerable.Select(
-                            System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderByDescending(mem, m0 => GL(m0, "n")), 4),
-                            m0 => GS(m0, "name") + " " + GL(m0, "n"))));
+                    string top = string.Join("  ", mem.OrderByDescending(m0 => GL(m0, "n")).Take(4)
+                        .Select(m0 => GS(m0, "name") + " " + GL(m0, "n")).ToArray());
                     TxtBox(g, mem.Count + L.S(" 人 · ", " players · ") + tot + L.S(" 件  ·  ", " items  ·  ") + top,
                         F(12), CFaint, new RectangleF(lr.X + 16, lr.Y + 32, lr.Width - 130, 20), StringAlignment.Near);
                     TxtBox(g, L.S("去网站看 ›", "Open ›"), F(13, true), Hov("g_loot") ? Color.White : CGold,
@@ -115,8 +113,7 @@ namespace DalvoVel
 
                 Txt(g, L.S("日程", "Events"), F(15, true), CTxt, m, ltop); ltop += 30;
                 // Shows only the three earliest events by start time.
-                var evs = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(
-                    System.Linq.Enumerable.OrderBy(GA(sync, "events"), e => GL(e, "start")), 3));
+                var evs = GA(sync, "events").OrderBy(e => GL(e, "start")).Take(3).ToList();
                 if (evs.Count == 0) { Txt(g, L.S("最近 7 天没有活动", "No events in the next 7 days"), F(13), CFaint, m, ltop); ltop += 30; }
                 foreach (var ev in evs)
                 {
@@ -145,9 +142,7 @@ namespace DalvoVel
                 ltop += 6;
                 Txt(g, L.S("正在找人", "Looking for group"), F(15, true), CTxt, m, ltop); ltop += 30;
                 // A missing or empty state counts as open. At most four requests are taken.
-                var reqs = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(
-                    System.Linq.Enumerable.Where(GA(sync, "reqs"),
-                        r => GS(r, "state") == "" || GS(r, "state") == "open"), 4));
+                var reqs = GA(sync, "reqs").Where(r => GS(r, "state") == "" || GS(r, "state") == "open").Take(4).ToList();
                 // Unlike the events block, ltop is not advanced here because nothing is drawn
                 // below it.
                 if (reqs.Count == 0) { Txt(g, L.S("现在没人在找人", "Nobody is looking right now"), F(13), CFaint, m, ltop); }
@@ -372,7 +367,7 @@ namespace DalvoVel
             }
             var mine = GuildFeature.Mine();
             // A guild the user manages with an active state is shown instead of the seat summary.
-            var show = System.Linq.Enumerable.FirstOrDefault(mine, m => GuildFeature.StateText(m) != "");
+            var show = mine.FirstOrDefault(m => GuildFeature.StateText(m) != "");
             string txt = show != null ? CommunityData.S(show, "name") + "：" + GuildFeature.StateText(show)
                        : seats != "" ? seats : L.S("正在读取席位…", "Loading…");
             TxtBox(g, txt, F(11.5f), show != null ? CGold : CFaint, new RectangleF(bar.X + 26 + tw, bar.Y, bar.Width - tw - 150, bar.Height), StringAlignment.Near);

@@ -335,7 +335,7 @@ namespace DalvoVel {
             var r = new List<Dictionary<string, object>>(); object o;
             if (d == null || !d.TryGetValue(k, out o)) return r;
             // Array items that are not objects are skipped silently.
-            foreach (var it in Json.AsArrayImpl(o)) { var dd = it as Dictionary<string, object>; if (dd != null) r.Add(dd); }
+            foreach (var it in Json.AsArray(o)) { var dd = it as Dictionary<string, object>; if (dd != null) r.Add(dd); }
             return r;
         }
         private static string WhenText(long ts) {

@@ -264,7 +264,7 @@ namespace DalvoVel
             Hit("changelog", moreBtn);
 
             // footer info
-            string foot = L.S("更新器 v", "Updater v") + "0.2.63" + L.S("  ·  数据来自 ", "  ·  data from ") + AppInfo.Site.Replace("https://", "") + (_selfUpd != null ? L.S("  ·  更新器新版本 ", "  ·  updater ") + _selfUpd + L.S(" 关闭窗口后自动安装", " installs when you close this window") : "");
+            string foot = L.S("更新器 v", "Updater v") + AppInfo.Version + L.S("  ·  数据来自 ", "  ·  data from ") + AppInfo.Site.Replace("https://", "") + (_selfUpd != null ? L.S("  ·  更新器新版本 ", "  ·  updater ") + _selfUpd + L.S(" 关闭窗口后自动安装", " installs when you close this window") : "");
             TxtBox(g, foot, F(11, false), CFaint, new RectangleF(heroX, 644, heroW * 0.7f, 24), StringAlignment.Near);
             string autoState = _app.Cfg.AutoStart ? L.S("● 后台自动更新：已开启", "● Background updates: on") : L.S("○ 后台自动更新：已关闭", "○ Background updates: off");
             RectangleF setBox = new RectangleF(heroX + heroW - 220, 644, 220, 24);

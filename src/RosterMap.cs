@@ -73,7 +73,7 @@ namespace DalvoVel
             // there is no map.
             if (d == null || N(G(d, "v")) != 1) return null;
             var m = new RMap { Gid = N(G(d, "gid")), At = N(G(d, "at")), RosterAt = N(G(d, "rosterAt")) };
-            foreach (var o1 in Json.AsArrayImpl(G(d, "members")))
+            foreach (var o1 in Json.AsArray(G(d, "members")))
             {
                 var md = o1 as Dictionary<string, object>; if (md == null) continue;
                 var mem = new RMember
@@ -81,7 +81,7 @@ namespace DalvoVel
                     Pid = S(G(md, "pid")), Nick = S(G(md, "nick")), Role = S(G(md, "role")),
                     Phone = S(G(md, "phone")), Wx = S(G(md, "wx")),
                 };
-                foreach (var o2 in Json.AsArrayImpl(G(md, "chars")))
+                foreach (var o2 in Json.AsArray(G(md, "chars")))
                 {
                     var cd = o2 as Dictionary<string, object>; if (cd == null) continue;
                     var c = new RChar

@@ -52,7 +52,7 @@ namespace DalvoVel
             // Without a counts object, retail is counted from the items whose game is empty or
             // "retail", so the forever items added above are not included.
             int retail = reply != null ? (int)CommunityData.N(reply, "retail")
-                : Enumerable.Count(items, delegate(Dictionary<string, object> x)
+                : items.Count(x =>
                     { string gg = CommunityData.S(x, "game"); return gg == "" || gg == "retail"; });
             c["retail"] = retail;
             c["forever"] = foreverGuilds;
@@ -122,7 +122,7 @@ namespace DalvoVel
                     {
                         var req = (HttpWebRequest)WebRequest.Create(host + "/static/data/brand_stats.json?t=" + DateTime.UtcNow.Ticks);
                         req.Timeout = 5000; req.ReadWriteTimeout = 5000;
-                        req.UserAgent = "DalvoVel/0.2.63";
+                        req.UserAgent = "DalvoVel/" + AppInfo.Version;
                         string raw;
                         using (var resp = req.GetResponse())
                         using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
@@ -218,7 +218,7 @@ namespace DalvoVel
             };
             var http = (HttpWebRequest)WebRequest.Create(host + "/api/wow/pay/native");
             http.Method = "POST"; http.ContentType = "application/json";
-            http.Timeout = 20000; http.UserAgent = "DalvoVel/0.2.63";
+            http.Timeout = 20000; http.UserAgent = "DalvoVel/" + AppInfo.Version;
             byte[] bytes = Encoding.UTF8.GetBytes(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(req));
             using (Stream s = http.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
             using (var resp = (HttpWebResponse)http.GetResponse())
@@ -244,7 +244,7 @@ namespace DalvoVel
         {
             using (var client = new ShortClient())
             {
-                client.Headers[HttpRequestHeader.UserAgent] = "DalvoVel/0.2.63";
+                client.Headers[HttpRequestHeader.UserAgent] = "DalvoVel/" + AppInfo.Version;
                 client.Encoding = Encoding.UTF8;
                 string raw = client.DownloadString(host + "/api/wow/pay/status/" + order);
                 var j = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(raw);
@@ -340,7 +340,7 @@ namespace DalvoVel
         {
             var http = (HttpWebRequest)WebRequest.Create(url);
             http.Method = method; http.Timeout = 20000; http.ReadWriteTimeout = 20000;
-            http.UserAgent = "DalvoVel/0.2.63";
+            http.UserAgent = "DalvoVel/" + AppInfo.Version;
             http.Headers["X-GI-Identity"] = "web:" + Uid(cfg);
             // The session header is sent only when a session is stored; the identity header is
             // always sent.
@@ -474,7 +474,7 @@ namespace DalvoVel
             object v;  if (!d.TryGetValue(k, out v) || v == null) return o;
             // Each entry is trimmed and empty ones are dropped, so a list of blanks counts as
             // empty in the check below.
-            foreach (object x in Json.AsArrayImpl(v)) { string s = Convert.ToString(x).Trim(); if (s.Length > 0) o.Add(s); }
+            foreach (object x in Json.AsArray(v)) { string s = Convert.ToString(x).Trim(); if (s.Length > 0) o.Add(s); }
             return o;
         }
 

@@ -21,7 +21,7 @@ namespace DalvoVel {
       List<string> o = new List<string>();
       object v;
       if (!d.TryGetValue(k, out v) || v == null) return o;
-      foreach (object e in Json.AsArrayImpl(v)) { string s = Convert.ToString(e).Trim(); if (s.Length > 0) o.Add(s); }
+      foreach (object e in Json.AsArray(v)) { string s = Convert.ToString(e).Trim(); if (s.Length > 0) o.Add(s); }
       return o;
     }
 

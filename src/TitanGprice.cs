@@ -163,7 +163,7 @@ namespace DalvoVel
                 {
                     var req = (HttpWebRequest)WebRequest.Create(host + "/api/wow/titan/gprice");
                     req.Method = "POST"; req.ContentType = "application/json"; req.Timeout = 30000;
-                    req.UserAgent = "DalvoVel/0.2.63";
+                    req.UserAgent = "DalvoVel/" + AppInfo.Version;
                     req.Headers["X-GI-Identity"] = "updater:" + Uid;
                     using (var s = req.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
                     using (var res = (HttpWebResponse)req.GetResponse())
@@ -234,7 +234,7 @@ namespace DalvoVel
                     var mark = Sha(bytes).Substring(0, 24) + Sha(Encoding.UTF8.GetBytes(liveLua)).Substring(0, 8);
                     if (done.Contains(mark)) continue;
                     GipBuild b;
-                    try { b = GipCodec.Build(Encoding.UTF8.GetString(bytes), liveLua, Uid, "upd-0.2.63", bis, DateTime.UtcNow, 90); }
+                    try { b = GipCodec.Build(Encoding.UTF8.GetString(bytes), liveLua, Uid, "upd-" + AppInfo.Version, bis, DateTime.UtcNow, GipCodec.KeepDays); }
                     catch (Exception ex)
                     {
                         // 不 mark，下一轮自然再读就好了。

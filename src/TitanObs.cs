@@ -236,7 +236,7 @@ namespace DalvoVel
         {
             // k has already passed KeyRe, so it can be inserted into the JSON without escaping.
             // dataJson is already serialized.
-            string body = "{\"k\":\"" + k + "\",\"v\":1,\"giVer\":\"upd-0.2.63\",\"data\":" + dataJson + "}";
+            string body = "{\"k\":\"" + k + "\",\"v\":1,\"giVer\":\"upd-" + AppInfo.Version + "\",\"data\":" + dataJson + "}";
             var bytes = Encoding.UTF8.GetBytes(body);
             int last = 0;
             foreach (var host in AppInfo.Hosts)
@@ -247,7 +247,7 @@ namespace DalvoVel
                     req.Method = "POST";
                     req.ContentType = "application/json";
                     req.Timeout = 30000;
-                    req.UserAgent = "DalvoVel/0.2.63";
+                    req.UserAgent = "DalvoVel/" + AppInfo.Version;
                     req.Headers["X-GI-Identity"] = "updater:" + TitanGPrice.Uid;
                     using (var s = req.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
                     // Any status returned without an exception ends the loop; a later host is not

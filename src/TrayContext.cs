@@ -83,7 +83,7 @@ namespace DalvoVel {
                 HashSet<int> now = WowPids();
                 // Only process ids that were not in the previous snapshot trigger a check. A game
                 // closing, or one that is still running, does not.
-                if (now.Any(delegate(int id) { return !_wowPids.Contains(id); })) {
+                if (now.Any(id => !_wowPids.Contains(id))) {
                     Log.Write("检测到魔兽启动，立即检查更新");
                     CheckNow(false, "game");
                 }
@@ -585,7 +585,7 @@ namespace DalvoVel {
                 File.WriteAllText(stamp, DateTime.Now.ToString("o"));
             } catch {}
             Log.Write("更新器代码损坏（BadImageFormat），重启一次重新加载");
-            try { Telemetry.Send("badimage_restart", new Dictionary<string, object> { { "v", "0.2.63" } }); } catch {}
+            try { Telemetry.Send("badimage_restart", new Dictionary<string, object> { { "v", AppInfo.Version } }); } catch {}
             _tray.Visible = false;
             // If the restart cannot be launched, the icon is shown again so the running instance
             // stays reachable.

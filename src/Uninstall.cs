@@ -36,7 +36,7 @@ namespace DalvoVel
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(KeyName))
                 {
                     k.SetValue("DisplayName", L.S("ObvoRia 插件更新器", "ObvoRia Updater"));
-                    k.SetValue("DisplayVersion", "0.2.63");
+                    k.SetValue("DisplayVersion", AppInfo.Version);
                     k.SetValue("Publisher", "ObvoRia");
                     k.SetValue("DisplayIcon", "\"" + exe + "\",0");
                     k.SetValue("InstallLocation", AppInfo.DataDir);

@@ -254,7 +254,7 @@ namespace DalvoVel
                     var root = ser.Deserialize<Dictionary<string, object>>(json);
                     var files = (Dictionary<string, object>)root["files"];
                     want = new Dictionary<string, object[]>(StringComparer.Ordinal);
-                    foreach (var kv in files) want[kv.Key] = Json.AsArrayImpl(kv.Value);
+                    foreach (var kv in files) want[kv.Key] = Json.AsArray(kv.Value);
                     src = host;
                     break;
                 }
@@ -415,7 +415,7 @@ namespace DalvoVel
                     {
                         string url = host + "/wow/dl/" + rel.FileName + "?s=updater";
                         var req = (HttpWebRequest)WebRequest.Create(url);
-                        req.UserAgent = "DalvoVel/0.2.63";
+                        req.UserAgent = "DalvoVel/" + AppInfo.Version;
                         req.Timeout = 30000;
                         req.ReadWriteTimeout = 30000;
                         if (done > 0) req.AddRange(done);

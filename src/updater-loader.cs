@@ -46,7 +46,7 @@ namespace DalvoVel {
     }
 
     public static class Feed {
-        static object[] AsArray(object o) { return Json.AsArrayImpl(o); }   // 兼容 JS 序列化器的 object[] / ArrayList
+        static object[] AsArray(object o) { return Json.AsArray(o); }   // 兼容 JS 序列化器的 object[] / ArrayList
 
         // 有没有发版的信号：先发 HEAD 只看 ETag / Last-Modified，跟上次不一样才算变了；失败一律返回 false
         static readonly Dictionary<string, string> _etag = new Dictionary<string, string>();
@@ -64,7 +64,7 @@ namespace DalvoVel {
                 string url = host + path;
                 try {
                     var req = (HttpWebRequest)WebRequest.Create(url);
-                    req.Method = "HEAD"; req.UserAgent = "DalvoVel/0.2.63";
+                    req.Method = "HEAD"; req.UserAgent = "DalvoVel/" + AppInfo.Version;
                     req.Timeout = 15000; req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                     string prev; bool had = _etag.TryGetValue(url, out prev);
                     // Sending the previous validator lets the server reply 304. That reply arrives
@@ -90,7 +90,7 @@ namespace DalvoVel {
         /// <summary>带本程序 User-Agent 的 WebClient（也自动解压 gzip）。</summary>
         public static WebClient Client() {
             var wc = new GzWebClient();
-            wc.Headers[HttpRequestHeader.UserAgent] = "DalvoVel/0.2.63";
+            wc.Headers[HttpRequestHeader.UserAgent] = "DalvoVel/" + AppInfo.Version;
             wc.Encoding = System.Text.Encoding.UTF8;
             return wc;
         }
@@ -170,7 +170,7 @@ namespace DalvoVel {
         /// JavaScriptSerializer may give either object[] or ArrayList. Anything else, including
         /// null, becomes an empty array.
         /// </summary>
-        public static object[] AsArrayImpl(object o) { var a = o as object[]; if (a != null) return a; var al = o as System.Collections.ArrayList; return al != null ? al.ToArray() : new object[0]; }
+        public static object[] AsArray(object o) { var a = o as object[]; if (a != null) return a; var al = o as System.Collections.ArrayList; return al != null ? al.ToArray() : new object[0]; }
     }
 
     public static class Ver {

@@ -49,7 +49,7 @@ namespace DalvoVel.Tests
         static Dictionary<string, object> Event(string id)
         {
             lock (Guild.Lock)
-                return Json.AsArrayImpl(((Dictionary<string, object>)Guild.Last["sync"])["events"]).Cast<Dictionary<string, object>>().First(e => (string)e["id"] == id);
+                return Json.AsArray(((Dictionary<string, object>)Guild.Last["sync"])["events"]).Cast<Dictionary<string, object>>().First(e => (string)e["id"] == id);
         }
 
         [Fact]
@@ -87,7 +87,7 @@ namespace DalvoVel.Tests
                 Assert.Equal("Night Watch", ((Dictionary<string, object>)((Dictionary<string, object>)Guild.Last["sync"])["guild"])["name"]);
                 Assert.Equal("retail", Guild.ShownGame);
                 Assert.Equal(42L, Guild.LootGid);
-                Assert.Equal(2, Json.AsArrayImpl(Guild.Loot["members"]).Length);
+                Assert.Equal(2, Json.AsArray(Guild.Loot["members"]).Length);
             }
             string sync = File.ReadAllText(Path.Combine(dir, "GuildSync.lua"));
             Assert.Contains("Heroic raid night", sync);
@@ -159,6 +159,7 @@ namespace DalvoVel.Tests
         public void AnExpiredSessionOnTheGuildPageOffersSignInAndItsCodeShowsWithoutASavedSpec()
         {
             AppTests.Identity(); L.Init("zh-CN");
+            lock (Guild.Lock) Guild.Last = null;
             Ui.Run(() =>
             {
                 var app = AppTests.Open("wow"); var f = Ui.Form(app);

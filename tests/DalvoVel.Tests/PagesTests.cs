@@ -75,7 +75,7 @@ namespace DalvoVel.Tests
             });
             Offline(() =>
             {
-                Assert.Equal(2, Json.AsArrayImpl(CheeseFeed.Fetch()["items"]).Length);
+                Assert.Equal(2, Json.AsArray(CheeseFeed.Fetch()["items"]).Length);
                 AppTests.Identity();
                 Assert.Null(CheeseFeed.Fetch());
                 Ui.Run(() =>
