@@ -157,12 +157,11 @@ namespace DalvoVel {
             var sales = new List<Sale>(); var cnt = new Dictionary<long, int>();
             var factions = new HashSet<string>(StringComparer.Ordinal); int valid = 0;
             foreach (double rk in keys) {
-                double k2 = rk;
                 // Whole keys within the array part read from List. Other keys are looked up by
                 // their text form. Keys are visited in numeric order, so the nth sale is counted
                 // in log order.
-                LuaLit.Table e = k2 == Math.Floor(k2) && k2 >= 1 && k2 <= log.List.Count ? log.List[(int)k2 - 1] as LuaLit.Table
-                    : log.Get(k2 == Math.Floor(k2) ? ((long)k2).ToString(CultureInfo.InvariantCulture) : k2.ToString("R", CultureInfo.InvariantCulture)) as LuaLit.Table;
+                LuaLit.Table e = rk == Math.Floor(rk) && rk >= 1 && rk <= log.List.Count ? log.List[(int)rk - 1] as LuaLit.Table
+                    : log.Get(rk == Math.Floor(rk) ? ((long)rk).ToString(CultureInfo.InvariantCulture) : rk.ToString("R", CultureInfo.InvariantCulture)) as LuaLit.Table;
                 if (e == null) continue;
                 long? item = ItemOf(e.Get("zhuangbei")); if (item == null) continue;
                 double? type = ToNum(e.Get("type"));

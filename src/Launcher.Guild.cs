@@ -198,10 +198,10 @@ namespace DalvoVel
             ry = GRow(g, "tg_g_nl", rightX, ry, rightW, L.S("有人叫我", "Someone calls for my role"), "", _app.Cfg.GuildNtfLfg);
             ry = GRow(g, "tg_g_nm", rightX, ry, rightW, L.S("车队缺我", "M+ team needs me"), "", _app.Cfg.GuildNtfMplus);
 
-            Match0(g, rightX, ry, rightW);
+            DrawQuietHours(g, rightX, ry, rightW);
             if (_gfStep > 0) DrawGuildFeatureOverlay(g);
         }
-        void Match0(Graphics g, float x, float y, float w)
+        void DrawQuietHours(Graphics g, float x, float y, float w)
         {
             var r = new RectangleF(x, y, w, 40);
             Fill(g, r, 10, Hov("g_dnd") ? CCardHi : CCard);

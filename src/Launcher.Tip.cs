@@ -35,13 +35,13 @@ namespace DalvoVel
             return pct >= 100 ? -1 : Math.Max(0, pct);
         }
         // 卡片底部的一条：本周运营费进度条
-        private void DrawProgressStrip(Graphics g, RectangleF b2, double pct)
+        private void DrawProgressStrip(Graphics g, RectangleF card, double pct)
         {
             // Layout is anchored to the bottom of the card: the separator sits 52 above it and the
             // text row 38 above it.
-            using (var penSep = new Pen(CLine)) g.DrawLine(penSep, b2.X + 22, b2.Bottom - 52, b2.Right - 22, b2.Bottom - 52);
-            float y = b2.Bottom - 38;
-            var bar = new RectangleF(b2.X + 22, y + 8, 64, 5); Fill(g, bar, 2.5f, Color.FromArgb(52, 56, 66));
+            using (var penSep = new Pen(CLine)) g.DrawLine(penSep, card.X + 22, card.Bottom - 52, card.Right - 22, card.Bottom - 52);
+            float y = card.Bottom - 38;
+            var bar = new RectangleF(card.X + 22, y + 8, 64, 5); Fill(g, bar, 2.5f, Color.FromArgb(52, 56, 66));
             // The fill is at least 5 wide, so a small percentage such as 1% still shows a visible
             // sliver on the 64-wide track. At 0% no fill is drawn.
             if (pct > 0) Fill(g, new RectangleF(bar.X, bar.Y, Math.Max(5, bar.Width * (float)pct / 100), bar.Height), 2.5f, CGold);

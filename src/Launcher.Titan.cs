@@ -286,7 +286,6 @@ namespace DalvoVel {
                 try { BeginInvoke((Action)Invalidate); } catch { }
             });
         }
-        #region launcher input
         // 左侧图标栏入口：组队请求球亮红 + 角色复制区有角色时显示
         private bool GuildNavShown {
             get {
@@ -348,6 +347,5 @@ namespace DalvoVel {
                 : (loc.Date == DateTime.Today.AddDays(1) ? L.S("明天", "Tomorrow") : loc.ToString("M/d"));
             return day + " " + loc.ToString("HH:mm");
         }
-        #endregion
     }
 }
