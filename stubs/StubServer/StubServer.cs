@@ -81,6 +81,8 @@ namespace DalvoVel.Stubs
         void Serve(HttpListenerContext c)
         {
             var q = c.Request; string path = q.Url.AbsolutePath; string method = q.HttpMethod;
+            // Mono's listener drops an idle kept-alive connection after 15 s, which races a client reusing it.
+            c.Response.KeepAlive = false;
             string body = "";
             try
             {
